@@ -2,7 +2,7 @@ namespace RhinoAIRender
 {
     public static class Config
     {
-        public static string BaseUrl { get; private set; } = "https://obnorex.ai";
+        public static string BaseUrl { get; private set; } = Environment.GetEnvironmentVariable("DESIGNTOOLBOX_BASE_URL") ?? "https://obnorex.ai";
         public static string AppUrl { get; private set; } = "https://app.obnorex.ai";
         public static string AgentBaseUrl { get; private set; } = "https://api.obnorex.ai";
 
@@ -16,7 +16,18 @@ namespace RhinoAIRender
         public static void Initialize(string uiChannelSetting = null)
         {
             _uiChannelSetting = uiChannelSetting;
+            _agentUiUrlOverride = ReadAgentUiUrlOverride();
             ResolveUiChannel();
+        }
+
+        // The agentUiUrl override file: a non-empty first line replaces the channel's address.
+        public static string AgentUiUrlOverridePath => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DesignToolbox", "agentUiUrl.txt");
+
+        private static string ReadAgentUiUrlOverride()
+        {
+            try { return File.Exists(AgentUiUrlOverridePath) ? File.ReadLines(AgentUiUrlOverridePath).FirstOrDefault()?.Trim() : null; }
+            catch { return null; }
         }
 
         // 立即把新的设置值生效：

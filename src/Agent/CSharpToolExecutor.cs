@@ -40,7 +40,7 @@ namespace RhinoAIRender.Agent
                     // not be rolled back.
                     if (!UndoGuard.CanMutate(undoSerial))
                     {
-                        RhinoApp.WriteLine("[ObnoRex] refused to run the C# script tool: Rhino did not open an undo record, so the change could not be rolled back on failure. Check that undo is enabled in Rhino options. " + cannotRollBackNotice);
+                        RhinoApp.WriteLine("[DesignToolbox] refused to run the C# script tool: Rhino did not open an undo record, so the change could not be rolled back on failure. Check that undo is enabled in Rhino options. " + cannotRollBackNotice);
                         return UndoGuard.UndoUnavailable();
                     }
                     bool completed = false;
@@ -52,11 +52,11 @@ namespace RhinoAIRender.Agent
                     var staged = new StagedWriter();
                     // The key is cleared in finally, so a later script never sees a writer from a
                     // finished run.
-                    AppDomain.CurrentDomain.SetData("ObnoRex.dtb", staged);
+                    AppDomain.CurrentDomain.SetData(StagedWriteRunner.AppDomainKey, staged);
                     try
                     {
                         File.WriteAllText(path, code);
-                        RhinoApp.WriteLine("[ObnoRex] Running script - if Rhino stops responding, press Esc to try to interrupt.");
+                        RhinoApp.WriteLine("[DesignToolbox] Running script - if Rhino stops responding, press Esc to try to interrupt.");
 
                         PerfLog.BeginCommandCapture();
                         RhinoApp.CommandWindowCaptureEnabled = true;
@@ -118,7 +118,7 @@ namespace RhinoAIRender.Agent
                     }
                     finally
                     {
-                        try { AppDomain.CurrentDomain.SetData("ObnoRex.dtb", null); } catch { }
+                        try { AppDomain.CurrentDomain.SetData(StagedWriteRunner.AppDomainKey, null); } catch { }
                         // The record is always closed before rollback, and rollback is told
                         // whether the close succeeded.
                         bool closed = UndoGuard.EndUndoRecordChecked(doc, undoSerial);
@@ -147,7 +147,7 @@ namespace RhinoAIRender.Agent
 
         private static bool IsCancelMarker(string line)
         {
-            // Plugin-own "[ObnoRex] ..." notices are not script output.
+            // Plugin-own "[DesignToolbox] ..." notices are not script output.
             if (string.IsNullOrEmpty(line)) return false;
             // Plugin notices such as "press Esc to try to interrupt" would otherwise match the
             // word "interrupt".

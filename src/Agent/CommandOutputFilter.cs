@@ -4,12 +4,12 @@ namespace RhinoAIRender.Agent
 {
     internal static class CommandOutputFilter
     {
-        internal const string PluginPrefix = "[ObnoRex]";
+        internal const string PluginPrefix = "[DesignToolbox]";
         /// <summary>
         /// PerfPrefix starts with PluginPrefix, so perf lines are also treated as plugin-own lines
         /// and dropped.
         /// </summary>
-        internal const string PerfPrefix = "[ObnoRex][perf]";
+        internal const string PerfPrefix = "[DesignToolbox][perf]";
         private const string EchoPrefix = "Command:";
 
         internal static bool IsPluginOwnLine(string line)

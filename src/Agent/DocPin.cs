@@ -41,7 +41,7 @@ namespace RhinoAIRender.Agent
             doc = RhinoDoc.FromRuntimeSerialNumber(targetDocSerial);
             if (doc == null)
             {
-                RhinoApp.WriteLine("[ObnoRex] refused to run the tool: the document this operation was started for has been closed.");
+                RhinoApp.WriteLine("[DesignToolbox] refused to run the tool: the document this operation was started for has been closed.");
                 refusal = ToolResult.Fail("no active document", "no_active_doc");
                 return false;
             }
@@ -51,7 +51,7 @@ namespace RhinoAIRender.Agent
             if (active == null || active.RuntimeSerialNumber != targetDocSerial)
             {
                 doc = null;
-                RhinoApp.WriteLine("[ObnoRex] refused to run the tool: the document that started this operation is no longer the active document.");
+                RhinoApp.WriteLine("[DesignToolbox] refused to run the tool: the document that started this operation is no longer the active document.");
                 // This maps to the "busy" advice, which tells the model to wait and retry.
                 refusal = ToolResult.Fail("the document is not accepting changes right now; try again", "busy");
                 return false;

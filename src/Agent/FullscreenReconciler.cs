@@ -194,7 +194,7 @@ namespace RhinoAIRender.Agent
             pageExit = null;
             var outcome = state.ForceExitDeferred(ticket, pageFullscreen, pageStable);
             // Every other outcome returns without touching the window, the state or the queue.
-            if (outcome != DeferredExit.TakenBothDeferOuterVerify)
+            if (outcome != DeferredExit.Exit)
             {
                 return outcome;
             }

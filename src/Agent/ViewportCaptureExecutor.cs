@@ -24,7 +24,7 @@ namespace RhinoAIRender.Agent
             // Checked before any capture work so an unsigned user never touches the viewport or
             // camera.
             if (string.IsNullOrEmpty(RhinoAIRenderPlugin.Instance?.UserToken))
-                return ToolResult.Fail("not signed in", errorCode: "auth_required");
+                return ToolResult.Fail("not signed in", code: "auth_required");
 
             string requestedVp = args?["viewport"]?.ToString();
             // fit_to_scene is a tri-state: absent = default; explicit true/false = a hard instruction. See FitToScenePolicy.
@@ -136,18 +136,18 @@ namespace RhinoAIRender.Agent
                 if (docRefusal != null)
                     return docRefusal;
                 if (capErr != null)
-                    return ToolResult.Fail("viewport capture failed: " + capErr, errorCode: "tool_failed");
+                    return ToolResult.Fail("viewport capture failed: " + capErr, code: "tool_failed");
                 if (shot == null)
-                    return ToolResult.Fail("viewport capture produced no image", errorCode: "tool_failed");
+                    return ToolResult.Fail("viewport capture produced no image", code: "tool_failed");
 
                 byte[] jpg;
                 int w, h;
                 try { jpg = ViewportImageEncoder.EncodeJpeg(shot, MaxEdgePx, JpegQuality, out w, out h); }
                 catch (Exception ex)
-                { return ToolResult.Fail("viewport encode failed: " + ex.Message, errorCode: "tool_failed"); }
+                { return ToolResult.Fail("viewport encode failed: " + ex.Message, code: "tool_failed"); }
 
                 if (jpg == null || jpg.Length == 0)
-                    return ToolResult.Fail("viewport capture produced no image", errorCode: "tool_failed");
+                    return ToolResult.Fail("viewport capture produced no image", code: "tool_failed");
 
                 // Show the same bitmap that was just encoded in the panel preview.
                 if (onPreview != null)
@@ -169,7 +169,7 @@ namespace RhinoAIRender.Agent
                 catch (Exception ex)
                 {
                     RhinoApp.WriteLine("[DesignToolbox] viewport upload failed: " + ex.Message);
-                    return ToolResult.Fail("viewport upload failed: " + ex.Message, errorCode: "upload_failed");
+                    return ToolResult.Fail("viewport upload failed: " + ex.Message, code: "upload_failed");
                 }
                 // Cache under the canonical URL, only after the upload has succeeded.
                 LocalImageCache.Put(up.CanonicalUrl, jpg, "image/jpeg");

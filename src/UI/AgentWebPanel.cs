@@ -216,7 +216,7 @@ namespace RhinoAIRender.UI
             }
             // Once the agent page has proved its init function exists, a later failed completion
             // for this load no longer triggers the offline page.
-            if (verdict == WebProbe.Verdict.Defined) _awaitingUiNavigation = false;
+            if (verdict == WebProbe.Verdict.Ready) _awaitingUiNavigation = false;
             if (!IsTrustedUri(loadedUri)) return;
             // These checks repeat after classification because the state can change between them.
             // IsNavigating covers a navigation that started after this probe's load completed.
@@ -587,7 +587,7 @@ namespace RhinoAIRender.UI
                             outcome = new PickedImagesPipeline
                             {
                                 Upload = ViewportUploader.Upload,
-                                CachePut = LocalImageCache.Put,
+                                CachePut = (u, b, ct) => LocalImageCache.Put(u, b, ct),
                                 Log = RhinoApp.WriteLine,
                                 Progress = pickProgress
                             }.Run(picked);
@@ -698,7 +698,7 @@ namespace RhinoAIRender.UI
                     // The page gets its reply before the command runs, so the reply does not wait
                     // on the package manager.
                     Reply(id, PackageManagerOpener.BuildReply(dec));
-                    if (dec != PackageManagerOpener.Decision.Allowed) return;
+                    if (dec != PackageManagerOpener.Decision.Open) return;
 
                     // The command is queued one more turn, and InCommand is checked again there,
                     // because a command may have started between the decision and this turn.
@@ -706,7 +706,7 @@ namespace RhinoAIRender.UI
                     {
                         int late;
                         try { late = RhinoApp.InCommand(); } catch { late = 1; }
-                        if (PackageManagerOpener.Decide(late) != PackageManagerOpener.Decision.Allowed)
+                        if (PackageManagerOpener.Decide(late) != PackageManagerOpener.Decision.Open)
                         {
                             RhinoApp.WriteLine("[DesignToolbox] package manager not opened: a Rhino command started meanwhile");
                             return;

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
-using RhinoAIRender.Shared;
 
 namespace RhinoAIRender.Agent.Cad {
     /// <summary>Runs a CadPlan step by step, keeping every intermediate in the workspace, then extracts the final solids for

@@ -247,7 +247,7 @@ namespace RhinoAIRender.Agent.Cad
                     new CadParamSpec("angle_tolerance_deg", CadParamType.Number, false, 0.0, 45.0),
                     new CadParamSpec("min_thickness",       CadParamType.Number, false, 0.0, MaxHeight),
                     new CadParamSpec("max_thickness",       CadParamType.Number, false, 0.0, MaxHeight),
-                    new CadParamSpec("min_overlap",         CadParamType.Number, false, 0.0, MaxHeight, nullIsDefault: true),
+                    new CadParamSpec("min_overlap",         CadParamType.Number, false, 0.0, MaxHeight, nullMeansDefault: true),
                     new CadParamSpec("max_run_gap",         CadParamType.Number, false, 0.0, MaxHeight),
                 }
             };

@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RhinoAIRender.Agent.Shared;
 
 namespace RhinoAIRender.Agent.Materials
 {
@@ -952,7 +951,7 @@ namespace RhinoAIRender.Agent.Materials
         ///  rollback_failed → error_code ROLLBACK_FAILED, model_writes_halted true.</summary>
         public static JObject BuildResult(MaterialApplyRequest r, string status, string errorCode,
             long originalRevision, long? newRevision, IReadOnlyList<string> affected,
-            bool idempotentReplay)
+            bool idempotentReplay = false)
         {
             // Each status owns its error_code: committed ⇒ null by construction; rollback_failed ⇒ the
             // reserved ROLLBACK_FAILED regardless of what the caller passed.

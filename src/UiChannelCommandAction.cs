@@ -1,0 +1,9 @@
+namespace RhinoAIRender
+{
+    public enum UiChannelCommandAction
+    {
+        Show,
+        Prod,
+        Beta
+    }
+}
