@@ -17,7 +17,7 @@ public sealed class HostSession : IDisposable
     public string SettingsPath => Path.Combine(Home, "rhinohost", "settings.json");
 
     public HostSession(string home = null, ServiceFixture service = null, string launcher = null, string path = null,
-        IDictionary<string, string> env = null, Action<HostSession> preStart = null)
+        IDictionary<string, string> env = null, Action<HostSession> preStart = null, string caBundle = null)
     {
         Home = home ?? NewTempDir();
         preStart?.Invoke(this);
@@ -39,7 +39,7 @@ public sealed class HostSession : IDisposable
         if (service != null)
         {
             psi.Environment["DESIGNTOOLBOX_BASE_URL"] = service.BaseUrl;
-            psi.Environment["SSL_CERT_FILE"] = service.CaBundle;
+            psi.Environment["SSL_CERT_FILE"] = caBundle ?? service.CaBundle;
         }
         foreach (var kv in env ?? new Dictionary<string, string>()) psi.Environment[kv.Key] = kv.Value;
         _process = Process.Start(psi);

@@ -21,8 +21,18 @@ public sealed class ServiceFixture : IDisposable
 
     public string AgentUrl => BaseUrl + "/rhino/agent/";
 
+    private readonly string[] _prefix = Array.Empty<string>();
+
     public ServiceFixture()
     {
+        Start();
+    }
+
+    /// <summary>A service on a given address, started through a command prefix (e.g. inside a network namespace).</summary>
+    public ServiceFixture(string url, string[] prefix)
+    {
+        BaseUrl = url;
+        _prefix = prefix;
         Start();
     }
 
@@ -30,14 +40,17 @@ public sealed class ServiceFixture : IDisposable
     public void Start()
     {
         string url = BaseUrl ?? "https://127.0.0.1:0";
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        foreach (var a in new[]
+        var psi = new ProcessStartInfo(_prefix.Length > 0 ? _prefix[0] : "dotnet")
+        {
+            RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+        };
+        foreach (var a in _prefix.Skip(1).Concat(_prefix.Length > 0 ? new[] { "dotnet" } : Array.Empty<string>()).Concat(new[]
                  {
                      Path.Combine(HostSession.Repo, "stubs/Service/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name,
                          "net10.0/Service.dll"),
                      "--url", url, "--cert-out", Path.Combine(Dir, "cert.pem"), "--ca-bundle-out", CaBundle,
                      "--account", Account + ":" + Password + ":" + Nickname, "--files", Path.Combine(AppContext.BaseDirectory, "Data"),
-                 })
+                 }))
             psi.ArgumentList.Add(a);
         _process = Process.Start(psi);
         _process.ErrorDataReceived += (s, e) => { };

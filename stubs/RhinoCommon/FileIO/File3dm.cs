@@ -26,7 +26,7 @@ namespace Rhino
             {
                 text = File3dm.Write(this).ToString(Formatting.Indented);
             }
-            catch (JsonException ex)
+            catch (Exception ex)
             {
                 RhinoApp.WriteLine("The document could not be written: " + ex.Message);
                 return false;
@@ -69,8 +69,9 @@ namespace Rhino
                 File3dm.Read(root, this);
                 return true;
             }
-            catch (JsonException ex)
+            catch (Exception ex)
             {
+                // What was added before the damage stays, as with a partly read file.
                 RhinoApp.WriteLine("The .3dm file is damaged: " + ex.Message);
                 return false;
             }
@@ -359,7 +360,7 @@ namespace Rhino.FileIO
                 {
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (f.IsNotSerialized || Skipped(f.FieldType)) continue;
+                        if (Skipped(f.FieldType)) continue;
                         members.Add(f);
                     }
                 }

@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon's file I/O (Rhino 8): the option objects and file reference the project's callers pass
+// Stand-in for RhinoCommon's file I/O (Rhino 8): the option objects the project's callers pass
 // around (FileDwgReadOptions, FileWriteOptions), written for this project's callers. FileReference is in Doc/Materials.cs.
 namespace Rhino.FileIO
 {
