@@ -35,17 +35,6 @@ namespace Rhino.Geometry
 
         public Point3d Center => new Point3d(0.5 * (Min.X + Max.X), 0.5 * (Min.Y + Max.Y), 0.5 * (Min.Z + Max.Z));
         public Vector3d Diagonal => Max - Min;
-        public double Volume => IsValid ? (Max.X - Min.X) * (Max.Y - Min.Y) * (Max.Z - Min.Z) : 0.0;
-        public double Area
-        {
-            get
-            {
-                if (!IsValid) return 0.0;
-                var d = Diagonal;
-                return 2.0 * (d.X * d.Y + d.Y * d.Z + d.Z * d.X);
-            }
-        }
-
         /// <summary>Grows this box in place to hold <paramref name="other"/>. An invalid other is
         /// ignored; an invalid this becomes other.</summary>
         public void Union(BoundingBox other)
@@ -82,11 +71,6 @@ namespace Rhino.Geometry
                 && point.Z >= Min.Z && point.Z <= Max.Z;
         }
 
-        public bool Contains(BoundingBox box) => Contains(box, false);
-
-        public bool Contains(BoundingBox box, bool strict)
-            => box.IsValid && Contains(box.Min, strict) && Contains(box.Max, strict);
-
         /// <summary>The 8 corners: bottom (z = Min.Z) counter-clockwise from Min, then top.</summary>
         public Point3d[] GetCorners()
         {
@@ -118,11 +102,6 @@ namespace Rhino.Geometry
             this = b;
             return b.IsValid;
         }
-
-        public Point3d ClosestPoint(Point3d point)
-            => new Point3d(Math.Max(Min.X, Math.Min(Max.X, point.X)),
-                           Math.Max(Min.Y, Math.Min(Max.Y, point.Y)),
-                           Math.Max(Min.Z, Math.Min(Max.Z, point.Z)));
 
         /// <summary>Closed box brep; a box flat in one direction gives a single planar face;
         /// null for lower-dimensional or invalid boxes.</summary>

@@ -99,15 +99,23 @@ namespace Rhino.Geometry
             List<Poly> front, List<Poly> back, double eps)
         {
             int type = 0;
-            var cls = new int[poly.V.Length];
-            var dist = new double[poly.V.Length];
-            for (int i = 0; i < poly.V.Length; i++)
+            foreach (var p in poly.V)
             {
-                var p = poly.V[i];
                 double t = n.X * p.X + n.Y * p.Y + n.Z * p.Z - w;
-                dist[i] = t;
-                cls[i] = t < -eps ? Back : t > eps ? Front : Coplanar;
-                type |= cls[i];
+                type |= t < -eps ? Back : t > eps ? Front : Coplanar;
+            }
+            double[] dist = null;
+            int[] cls = null;
+            if (type == Spanning)
+            {
+                dist = new double[poly.V.Length];
+                cls = new int[poly.V.Length];
+                for (int i = 0; i < poly.V.Length; i++)
+                {
+                    var p = poly.V[i];
+                    dist[i] = n.X * p.X + n.Y * p.Y + n.Z * p.Z - w;
+                    cls[i] = dist[i] < -eps ? Back : dist[i] > eps ? Front : Coplanar;
+                }
             }
             switch (type)
             {

@@ -176,7 +176,6 @@ namespace Rhino.Geometry
 
         public int PointCount => _points.Count;
         public Point3d Point(int index) => _points[index];
-        public void SetPoint(int index, Point3d point) => _points[index] = point;
 
         /// <summary>Parameter i is vertex i.</summary>
         public override Interval Domain => new Interval(0, Math.Max(0, _points.Count - 1));

@@ -41,11 +41,7 @@ namespace Rhino.Geometry
         /// <summary>Deep copy.</summary>
         public abstract GeometryBase Duplicate();
 
-        public void Dispose()
-        {
-            IsDisposed = true;
-            GC.SuppressFinalize(this);
-        }
+        public void Dispose() { IsDisposed = true; }
     }
 
     /// <summary>A single point object.</summary>

@@ -19,14 +19,9 @@ namespace Rhino.Geometry
         public double Length => T1 - T0;
         public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
         public bool IsIncreasing => IsValid && T0 < T1;
-        public bool IsDecreasing => IsValid && T0 > T1;
 
         /// <summary>Value at normalized parameter t (0 gives T0, 1 gives T1).</summary>
         public double ParameterAt(double t) => T0 + t * (T1 - T0);
-
-        public bool IncludesParameter(double t) => t >= Min && t <= Max;
-
-        public void Swap() { double t = T0; T0 = T1; T1 = t; }
 
         public static bool operator ==(Interval a, Interval b) => a.T0 == b.T0 && a.T1 == b.T1;
         public static bool operator !=(Interval a, Interval b) => !(a == b);

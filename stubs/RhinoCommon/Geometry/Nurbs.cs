@@ -21,11 +21,9 @@ namespace Rhino.Geometry
         }
 
         public int Degree { get; }
-        public int Order => Degree + 1;
         public Point3d[] ControlPoints { get; }
         public double[] Weights { get; }
         public double[] Knots { get; }
-        public bool IsRational { get { foreach (var w in Weights) if (w != 1.0) return true; return false; } }
 
         /// <summary>Clamped uniform curve through the control <paramref name="points"/>; periodic
         /// curves wrap around the first <paramref name="degree"/> points.</summary>

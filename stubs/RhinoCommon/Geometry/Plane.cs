@@ -35,10 +35,6 @@ namespace Rhino.Geometry
             YAxis = Vector3d.CrossProduct(z, x);
         }
 
-        /// <summary>Plane through three points: origin, a point on the X axis, a point in the plane.</summary>
-        public Plane(Point3d origin, Point3d xPoint, Point3d yPoint)
-            : this(origin, xPoint - origin, yPoint - origin) { }
-
         public Point3d Origin { get; set; }
         public Vector3d XAxis { get; set; }
         public Vector3d YAxis { get; set; }
@@ -46,8 +42,6 @@ namespace Rhino.Geometry
         public Vector3d Normal => ZAxis;
 
         public static Plane WorldXY => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.XAxis, YAxis = Vector3d.YAxis, ZAxis = Vector3d.ZAxis };
-        public static Plane WorldYZ => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.YAxis, YAxis = Vector3d.ZAxis, ZAxis = Vector3d.XAxis };
-        public static Plane WorldZX => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.ZAxis, YAxis = Vector3d.XAxis, ZAxis = Vector3d.YAxis };
         public static Plane Unset => new Plane { Origin = Point3d.Unset, XAxis = Vector3d.Unset, YAxis = Vector3d.Unset, ZAxis = Vector3d.Unset };
 
         public bool IsValid
@@ -74,12 +68,6 @@ namespace Rhino.Geometry
             return IsValid;
         }
 
-        public Point3d ClosestPoint(Point3d testPoint)
-        {
-            ClosestParameter(testPoint, out double s, out double t);
-            return PointAt(s, t);
-        }
-
         /// <summary>Signed distance along the normal.</summary>
         public double DistanceTo(Point3d testPoint) => (testPoint - Origin) * ZAxis;
 
@@ -88,12 +76,6 @@ namespace Rhino.Geometry
 
         public bool Rotate(double angleRadians, Vector3d axis, Point3d centerOfRotation)
             => Transform(Rhino.Geometry.Transform.Rotation(angleRadians, axis, centerOfRotation));
-
-        public bool Translate(Vector3d delta)
-        {
-            Origin += delta;
-            return true;
-        }
 
         /// <summary>Moves the plane by <paramref name="xform"/>; the frame is re-orthonormalized.</summary>
         public bool Transform(Transform xform)
@@ -105,14 +87,6 @@ namespace Rhino.Geometry
             if (!p.IsValid) return false;
             this = p;
             return true;
-        }
-
-        public void Flip()
-        {
-            var x = XAxis;
-            XAxis = YAxis;
-            YAxis = x;
-            ZAxis = -ZAxis;
         }
 
         internal static Vector3d PerpendicularTo(Vector3d unitNormal)

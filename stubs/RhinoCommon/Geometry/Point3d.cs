@@ -75,22 +75,10 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public void Reverse() { X = -X; Y = -Y; Z = -Z; }
-
-        /// <summary>Rotates this vector in place about <paramref name="rotationAxis"/>.</summary>
-        public bool Rotate(double angleRadians, Vector3d rotationAxis)
-        {
-            if (!rotationAxis.Unitize()) return false;
-            this = Rhino.Geometry.Transform.Rotation(angleRadians, rotationAxis, Point3d.Origin) * this;
-            return true;
-        }
-
         public void Transform(Transform xform) { this = xform * this; }
 
         public static Vector3d CrossProduct(Vector3d a, Vector3d b)
             => new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
-
-        public static double Multiply(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
 
         /// <summary>Angle in radians between two vectors, 0..pi.</summary>
         public static double VectorAngle(Vector3d a, Vector3d b)

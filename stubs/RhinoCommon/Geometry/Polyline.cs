@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Rhino.Geometry
 {
-    public class Polyline : IList<Point3d>, IReadOnlyList<Point3d>
+    public class Polyline : IReadOnlyList<Point3d>
     {
         readonly List<Point3d> _points;
 
@@ -14,7 +14,6 @@ namespace Rhino.Geometry
         public Polyline(IEnumerable<Point3d> collection) { _points = collection == null ? new List<Point3d>() : new List<Point3d>(collection); }
 
         public int Count => _points.Count;
-        public bool IsReadOnly => false;
 
         public Point3d this[int index]
         {
@@ -56,28 +55,12 @@ namespace Rhino.Geometry
 
         public BoundingBox BoundingBox => new BoundingBox(_points);
 
-        public Line SegmentAt(int index) => new Line(_points[index], _points[index + 1]);
-
-        public Point3d PointAt(double t)
-        {
-            if (_points.Count == 0) return Point3d.Unset;
-            if (t <= 0) return _points[0];
-            if (t >= _points.Count - 1) return _points[_points.Count - 1];
-            int i = (int)Math.Floor(t);
-            return _points[i] + (_points[i + 1] - _points[i]) * (t - i);
-        }
-
         public void Add(Point3d item) => _points.Add(item);
         public void Add(double x, double y, double z) => _points.Add(new Point3d(x, y, z));
         public void AddRange(IEnumerable<Point3d> collection) => _points.AddRange(collection);
         public void Insert(int index, Point3d item) => _points.Insert(index, item);
         public void RemoveAt(int index) => _points.RemoveAt(index);
-        public bool Remove(Point3d item) => _points.Remove(item);
         public void Clear() => _points.Clear();
-        public bool Contains(Point3d item) => _points.Contains(item);
-        public int IndexOf(Point3d item) => _points.IndexOf(item);
-        public void CopyTo(Point3d[] array, int arrayIndex) => _points.CopyTo(array, arrayIndex);
-        public void Reverse() => _points.Reverse();
         public Point3d[] ToArray() => _points.ToArray();
 
         public bool Transform(Transform xform)

@@ -31,8 +31,6 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public LineCurve ToNurbsCurve() => new LineCurve(this);
-
         public bool Equals(Line other) => From == other.From && To == other.To;
         public override bool Equals(object obj) => obj is Line l && Equals(l);
         public override int GetHashCode() => HashCode.Combine(From, To);
@@ -231,8 +229,6 @@ namespace Rhino.Geometry
             var c0 = Corner(0);
             return new Polyline(new[] { c0, Corner(1), Corner(2), Corner(3), c0 });
         }
-
-        public PolylineCurve ToNurbsCurve() => ToPolyline().ToPolylineCurve();
     }
 
     /// <summary>Small shared geometry helpers.</summary>

@@ -85,17 +85,14 @@ namespace Rhino.Geometry
             return t;
         }
 
+        /// <summary>Uniform scale about <paramref name="anchor"/>.</summary>
         public static Transform Scale(Point3d anchor, double scaleFactor)
-            => Scale(new Plane(anchor, Vector3d.XAxis, Vector3d.YAxis), scaleFactor, scaleFactor, scaleFactor);
-
-        public static Transform Scale(Plane plane, double xScaleFactor, double yScaleFactor, double zScaleFactor)
         {
-            // Into plane coordinates, scale, and back.
-            var toPlane = ChangeBasis(Plane.WorldXY, plane);
-            var fromPlane = ChangeBasis(plane, Plane.WorldXY);
-            var s = Identity;
-            s.M00 = xScaleFactor; s.M11 = yScaleFactor; s.M22 = zScaleFactor;
-            return fromPlane * s * toPlane;
+            var s = new Transform(scaleFactor);
+            s.M03 = anchor.X * (1 - scaleFactor);
+            s.M13 = anchor.Y * (1 - scaleFactor);
+            s.M23 = anchor.Z * (1 - scaleFactor);
+            return s;
         }
 
         /// <summary>Rotation about the world Z direction through <paramref name="rotationCenter"/>.</summary>
@@ -108,10 +105,11 @@ namespace Rhino.Geometry
         {
             var a = rotationAxis;
             if (!a.Unitize()) return ZeroTransformation;
-            double c = Math.Cos(angleRadians), s = Math.Sin(angleRadians), t = 1 - c;
+            double c = Math.Cos(angleRadians), s = Math.Sin(angleRadians);
             // Snap the exact quarter turns so that 90 degree rotations stay exact.
-            if (Math.Abs(c) < 1e-15) c = 0; if (Math.Abs(s) < 1e-15) s = 0;
-            t = 1 - c;
+            if (Math.Abs(c) < 1e-15) c = 0;
+            if (Math.Abs(s) < 1e-15) s = 0;
+            double t = 1 - c;
             double x = a.X, y = a.Y, z = a.Z;
             var r = Identity;
             r.M00 = t * x * x + c; r.M01 = t * x * y - s * z; r.M02 = t * x * z + s * y;
@@ -122,80 +120,6 @@ namespace Rhino.Geometry
             r.M13 = p.Y - (r.M10 * p.X + r.M11 * p.Y + r.M12 * p.Z);
             r.M23 = p.Z - (r.M20 * p.X + r.M21 * p.Y + r.M22 * p.Z);
             return r;
-        }
-
-        /// <summary>Reflection through <paramref name="mirrorPlane"/>.</summary>
-        public static Transform Mirror(Plane mirrorPlane)
-        {
-            var n = mirrorPlane.ZAxis;
-            if (!n.Unitize()) return ZeroTransformation;
-            var o = mirrorPlane.Origin;
-            double d = n.X * o.X + n.Y * o.Y + n.Z * o.Z;
-            var m = Identity;
-            m.M00 = 1 - 2 * n.X * n.X; m.M01 = -2 * n.X * n.Y; m.M02 = -2 * n.X * n.Z; m.M03 = 2 * d * n.X;
-            m.M10 = -2 * n.Y * n.X; m.M11 = 1 - 2 * n.Y * n.Y; m.M12 = -2 * n.Y * n.Z; m.M13 = 2 * d * n.Y;
-            m.M20 = -2 * n.Z * n.X; m.M21 = -2 * n.Z * n.Y; m.M22 = 1 - 2 * n.Z * n.Z; m.M23 = 2 * d * n.Z;
-            return m;
-        }
-
-        /// <summary>Maps plane0 onto plane1 (a point with plane0 coordinates (u,v,w) goes to the
-        /// point with the same plane1 coordinates).</summary>
-        public static Transform PlaneToPlane(Plane plane0, Plane plane1)
-            => ChangeBasis(plane1, Plane.WorldXY) * ChangeBasis(Plane.WorldXY, plane0);
-
-        /// <summary>Turns coordinates relative to plane0 into coordinates relative to plane1.</summary>
-        public static Transform ChangeBasis(Plane plane0, Plane plane1)
-        {
-            // World from plane0 coordinates.
-            var w0 = Identity;
-            w0.M00 = plane0.XAxis.X; w0.M01 = plane0.YAxis.X; w0.M02 = plane0.ZAxis.X; w0.M03 = plane0.Origin.X;
-            w0.M10 = plane0.XAxis.Y; w0.M11 = plane0.YAxis.Y; w0.M12 = plane0.ZAxis.Y; w0.M13 = plane0.Origin.Y;
-            w0.M20 = plane0.XAxis.Z; w0.M21 = plane0.YAxis.Z; w0.M22 = plane0.ZAxis.Z; w0.M23 = plane0.Origin.Z;
-            // plane1 coordinates from world (orthonormal axes: transpose).
-            var p1 = Identity;
-            Vector3d x = plane1.XAxis, y = plane1.YAxis, z = plane1.ZAxis;
-            var o = plane1.Origin;
-            p1.M00 = x.X; p1.M01 = x.Y; p1.M02 = x.Z; p1.M03 = -(x.X * o.X + x.Y * o.Y + x.Z * o.Z);
-            p1.M10 = y.X; p1.M11 = y.Y; p1.M12 = y.Z; p1.M13 = -(y.X * o.X + y.Y * o.Y + y.Z * o.Z);
-            p1.M20 = z.X; p1.M21 = z.Y; p1.M22 = z.Z; p1.M23 = -(z.X * o.X + z.Y * o.Y + z.Z * o.Z);
-            return p1 * w0;
-        }
-
-        public bool TryGetInverse(out Transform inverseTransform)
-        {
-            var a = new double[4, 8];
-            for (int r = 0; r < 4; r++)
-            {
-                for (int c = 0; c < 4; c++) a[r, c] = this[r, c];
-                a[r, 4 + r] = 1.0;
-            }
-            for (int col = 0; col < 4; col++)
-            {
-                int piv = col;
-                for (int r = col + 1; r < 4; r++)
-                    if (Math.Abs(a[r, col]) > Math.Abs(a[piv, col])) piv = r;
-                if (Math.Abs(a[piv, col]) < 1e-300)
-                {
-                    inverseTransform = ZeroTransformation;
-                    return false;
-                }
-                if (piv != col)
-                    for (int c = 0; c < 8; c++) { double t = a[col, c]; a[col, c] = a[piv, c]; a[piv, c] = t; }
-                double d = a[col, col];
-                for (int c = 0; c < 8; c++) a[col, c] /= d;
-                for (int r = 0; r < 4; r++)
-                {
-                    if (r == col) continue;
-                    double f = a[r, col];
-                    if (f == 0) continue;
-                    for (int c = 0; c < 8; c++) a[r, c] -= f * a[col, c];
-                }
-            }
-            var inv = new Transform();
-            for (int r = 0; r < 4; r++)
-                for (int c = 0; c < 4; c++) inv[r, c] = a[r, 4 + c];
-            inverseTransform = inv;
-            return true;
         }
 
         public static Transform operator *(Transform a, Transform b)
