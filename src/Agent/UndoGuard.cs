@@ -118,19 +118,8 @@ namespace RhinoAIRender.Agent
                 state.DocSerial = doc.RuntimeSerialNumber;
                 state.Objects = doc.Objects.Count;
                 state.Layers = doc.Layers.Count;
-                var settings = new ObjectEnumeratorSettings
-                {
-                    NormalObjects = true,
-                    LockedObjects = true,
-                    HiddenObjects = true,
-                    ActiveObjects = true,
-                    ReferenceObjects = true,
-                    DeletedObjects = false,
-                    IncludeLights = true,
-                    IncludeGrips = false,
-                };
-                foreach (RhinoObject o in doc.Objects.GetObjectList(settings))
-                    if (o != null) state.ObjectIds += Digest(o.Id);
+                foreach (RhinoObject o in DocObjectEnumeration.ListVisible(doc))
+                    state.ObjectIds += Digest(o.Id);
                 foreach (Layer l in doc.Layers)
                     if (l != null) state.LayerIds += Digest(l.Id);
                 state.Readable = true;
