@@ -4,11 +4,9 @@ using System.Globalization;
 
 namespace GH_IO
 {
-    /// <summary>An object that writes itself to a chunk and reads itself back.</summary>
+    /// <summary>An object that reads itself back from a chunk.</summary>
     public interface GH_ISerializable
     {
-        bool Write(GH_IO.Serialization.GH_IWriter writer);
-
         bool Read(GH_IO.Serialization.GH_IReader reader);
     }
 }
@@ -37,43 +35,23 @@ namespace GH_IO.Serialization
         RectangleF GetDrawingRectangleF(string name);
     }
 
-    public interface GH_IWriter
-    {
-        string Name { get; }
-        int Index { get; }
-        GH_IWriter CreateChunk(string name);
-        GH_IWriter CreateChunk(string name, int index);
-        void SetString(string name, string value);
-        void SetString(string name, int index, string value);
-        void SetBoolean(string name, bool value);
-        void SetInt32(string name, int value);
-        void SetDouble(string name, double value);
-        void SetDecimal(string name, decimal value);
-        void SetGuid(string name, Guid value);
-        void SetGuid(string name, int index, Guid value);
-        void SetDrawingPointF(string name, PointF value);
-        void SetDrawingRectangleF(string name, RectangleF value);
-    }
-
     /// <summary>One named value of a chunk; the index is -1 for an item without one.</summary>
     internal sealed class GH_Item
     {
-        internal GH_Item(string name, int index, string typeName, object value)
+        internal GH_Item(string name, int index, object value)
         {
             Name = name;
             Index = index;
-            TypeName = typeName;
             Value = value;
         }
 
         internal string Name { get; }
         internal int Index { get; }
-        internal string TypeName { get; }
         internal object Value { get; }
     }
 
     /// <summary>A named chunk: items and sub-chunks. The index is -1 for a chunk without one.</summary>
-    public class GH_Chunk : GH_IReader, GH_IWriter
+    public class GH_Chunk : GH_IReader
     {
         private readonly List<GH_Item> _items = new List<GH_Item>();
         private readonly List<GH_Chunk> _chunks = new List<GH_Chunk>();
@@ -92,9 +70,6 @@ namespace GH_IO.Serialization
         public int Index { get; }
         public int ItemCount => _items.Count;
         public int ChunkCount => _chunks.Count;
-
-        internal IReadOnlyList<GH_Item> Items => _items;
-        internal IReadOnlyList<GH_Chunk> SubChunks => _chunks;
 
         internal void AddItem(GH_Item item)
         {
@@ -152,37 +127,5 @@ namespace GH_IO.Serialization
                     : $"item '{name}' ({index}) does not exist in chunk '{Name}'");
             return item.Value;
         }
-
-        // ---- writing ----
-
-        public GH_IWriter CreateChunk(string name) => CreateChunk(name, -1);
-
-        public GH_IWriter CreateChunk(string name, int index)
-        {
-            var chunk = new GH_Chunk(name, index);
-            _chunks.Add(chunk);
-            return chunk;
-        }
-
-        public void SetString(string name, string value) => AddItem(new GH_Item(name, -1, "gh_string", value ?? ""));
-
-        public void SetString(string name, int index, string value) => AddItem(new GH_Item(name, index, "gh_string", value ?? ""));
-
-        public void SetBoolean(string name, bool value) => AddItem(new GH_Item(name, -1, "gh_bool", value));
-
-        public void SetInt32(string name, int value) => AddItem(new GH_Item(name, -1, "gh_int32", value));
-
-        public void SetDouble(string name, double value) => AddItem(new GH_Item(name, -1, "gh_double", value));
-
-        public void SetDecimal(string name, decimal value) => AddItem(new GH_Item(name, -1, "gh_decimal", value));
-
-        public void SetGuid(string name, Guid value) => AddItem(new GH_Item(name, -1, "gh_guid", value));
-
-        public void SetGuid(string name, int index, Guid value) => AddItem(new GH_Item(name, index, "gh_guid", value));
-
-        public void SetDrawingPointF(string name, PointF value) => AddItem(new GH_Item(name, -1, "gh_drawing_pointf", value));
-
-        public void SetDrawingRectangleF(string name, RectangleF value) =>
-            AddItem(new GH_Item(name, -1, "gh_drawing_rectanglef", value));
     }
 }

@@ -104,14 +104,6 @@ namespace Grasshopper.Kernel
 
         // ---- archive: the component's own items, then each parameter in a param_input / param_output chunk ----
 
-        public override bool Write(GH_IWriter writer)
-        {
-            base.Write(writer);
-            for (int i = 0; i < Params.Input.Count; i++) Params.Input[i].Write(writer.CreateChunk("param_input", i));
-            for (int i = 0; i < Params.Output.Count; i++) Params.Output[i].Write(writer.CreateChunk("param_output", i));
-            return true;
-        }
-
         public override bool Read(GH_IReader reader)
         {
             if (!base.Read(reader)) return false;

@@ -129,20 +129,6 @@ namespace Grasshopper.Kernel
 
         // ---- archive: the "Definition" chunk holds "DefinitionObjects", one "Object" chunk per object ----
 
-        public bool Write(GH_IWriter writer)
-        {
-            var objects = writer.CreateChunk("DefinitionObjects");
-            objects.SetInt32("ObjectCount", _objects.Count);
-            for (int i = 0; i < _objects.Count; i++)
-            {
-                var chunk = objects.CreateChunk("Object", i);
-                chunk.SetGuid("GUID", _objects[i].ComponentGuid);
-                chunk.SetString("Name", _objects[i].Name);
-                _objects[i].Write(chunk.CreateChunk("Container"));
-            }
-            return true;
-        }
-
         /// <summary>Adds the archived objects and their wires. False when an object's kind is unknown to the
         /// component server or a chunk is missing.</summary>
         public bool Read(GH_IReader reader)

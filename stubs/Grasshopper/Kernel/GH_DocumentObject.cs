@@ -35,23 +35,7 @@ namespace Grasshopper.Kernel
 
         public abstract void ExpireSolution(bool recompute);
 
-        /// <summary>Writes the object's "Container" contents: ids, names and the attributes of a top-level object.</summary>
-        public virtual bool Write(GH_IWriter writer)
-        {
-            writer.SetGuid("InstanceGuid", InstanceGuid);
-            writer.SetString("Name", Name);
-            writer.SetString("NickName", NickName);
-            writer.SetString("Description", Description);
-            if (Attributes != null && Attributes.IsTopLevel)
-            {
-                var a = writer.CreateChunk("Attributes");
-                a.SetDrawingRectangleF("Bounds", Attributes.Bounds);
-                a.SetDrawingPointF("Pivot", Attributes.Pivot);
-            }
-            return true;
-        }
-
-        /// <summary>Reads what Write wrote; the name stays the kind's own.</summary>
+        /// <summary>Reads the object's "Container" contents: ids, nickname and the pivot; the name stays the kind's own.</summary>
         public virtual bool Read(GH_IReader reader)
         {
             if (reader.ItemExists("InstanceGuid")) InstanceGuid = reader.GetGuid("InstanceGuid");

@@ -169,15 +169,6 @@ namespace Grasshopper.Kernel
 
         // ---- archive ----
 
-        public override bool Write(GH_IWriter writer)
-        {
-            base.Write(writer);
-            writer.SetBoolean("Optional", Optional);
-            writer.SetInt32("SourceCount", _sources.Count);
-            for (int i = 0; i < _sources.Count; i++) writer.SetGuid("Source", i, _sources[i].InstanceGuid);
-            return true;
-        }
-
         public override bool Read(GH_IReader reader)
         {
             base.Read(reader);
@@ -219,24 +210,6 @@ namespace Grasshopper.Kernel
         {
             foreach (var path in PersistentData.Paths)
                 m_data.AppendRange(((List<T>)PersistentData.get_Branch(path)).Select(g => (T)g.Duplicate()), path);
-        }
-
-        public override bool Write(GH_IWriter writer)
-        {
-            base.Write(writer);
-            if (PersistentData.IsEmpty) return true;
-            var data = writer.CreateChunk("PersistentData");
-            var paths = PersistentData.Paths;
-            data.SetInt32("Count", paths.Count);
-            for (int b = 0; b < paths.Count; b++)
-            {
-                var items = (List<T>)PersistentData.get_Branch(paths[b]);
-                var branch = data.CreateChunk("Branch", b);
-                branch.SetString("Path", paths[b].ToString());
-                branch.SetInt32("Count", items.Count);
-                for (int i = 0; i < items.Count; i++) items[i].Write(branch.CreateChunk("Item", i));
-            }
-            return true;
         }
 
         public override bool Read(GH_IReader reader)

@@ -33,13 +33,6 @@ namespace Grasshopper.Kernel.Components
             DA.SetDataList(outIndex, lines);
         }
 
-        public override bool Write(GH_IWriter writer)
-        {
-            base.Write(writer);
-            writer.SetString("ScriptSource", Source);
-            return true;
-        }
-
         public override bool Read(GH_IReader reader)
         {
             base.Read(reader);

@@ -93,17 +93,6 @@ namespace Grasshopper.Kernel.Special
 
         protected override void CollectVolatileData_Custom() => m_data.Append(new GH_Number((double)Slider.Value));
 
-        public override bool Write(GH_IWriter writer)
-        {
-            base.Write(writer);
-            var s = writer.CreateChunk("Slider");
-            s.SetInt32("Digits", Slider.DecimalPlaces);
-            s.SetDouble("Max", (double)Slider.Maximum);
-            s.SetDouble("Min", (double)Slider.Minimum);
-            s.SetDouble("Value", (double)Slider.Value);
-            return true;
-        }
-
         public override bool Read(GH_IReader reader)
         {
             base.Read(reader);
@@ -137,13 +126,6 @@ namespace Grasshopper.Kernel.Special
         protected override void CollectVolatileData_Custom()
         {
             if (!string.IsNullOrEmpty(UserText)) m_data.Append(new GH_String(UserText));
-        }
-
-        public override bool Write(GH_IWriter writer)
-        {
-            base.Write(writer);
-            writer.SetString("UserText", UserText);
-            return true;
         }
 
         public override bool Read(GH_IReader reader)

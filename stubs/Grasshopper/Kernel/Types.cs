@@ -52,8 +52,6 @@ namespace Grasshopper.Kernel.Types
             return false;
         }
 
-        public abstract bool Write(GH_IWriter writer);
-
         public abstract bool Read(GH_IReader reader);
 
         public override string ToString() => Value == null ? "<null>" : Convert.ToString(Value, CultureInfo.InvariantCulture);
@@ -92,12 +90,6 @@ namespace Grasshopper.Kernel.Types
                     return true;
                 default: return false;
             }
-        }
-
-        public override bool Write(GH_IWriter writer)
-        {
-            writer.SetDouble("number", Value);
-            return true;
         }
 
         public override bool Read(GH_IReader reader)
@@ -146,12 +138,6 @@ namespace Grasshopper.Kernel.Types
             }
         }
 
-        public override bool Write(GH_IWriter writer)
-        {
-            writer.SetInt32("number", Value);
-            return true;
-        }
-
         public override bool Read(GH_IReader reader)
         {
             Value = reader.GetInt32("number");
@@ -181,12 +167,6 @@ namespace Grasshopper.Kernel.Types
         }
 
         public override string ToString() => Value ?? "";
-
-        public override bool Write(GH_IWriter writer)
-        {
-            writer.SetString("text", Value);
-            return true;
-        }
 
         public override bool Read(GH_IReader reader)
         {
@@ -228,12 +208,6 @@ namespace Grasshopper.Kernel.Types
             }
         }
 
-        public override bool Write(GH_IWriter writer)
-        {
-            writer.SetBoolean("boolean", Value);
-            return true;
-        }
-
         public override bool Read(GH_IReader reader)
         {
             Value = reader.GetBoolean("boolean");
@@ -260,12 +234,6 @@ namespace Grasshopper.Kernel.Types
             object v = Unwrap(source);
             if (v == null) return false;
             Value = v;
-            return true;
-        }
-
-        public override bool Write(GH_IWriter writer)
-        {
-            writer.SetString("text", ToString());
             return true;
         }
 
