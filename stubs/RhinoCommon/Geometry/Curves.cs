@@ -106,7 +106,7 @@ namespace Rhino.Geometry
             var pm = PointAt(tm);
             double l0 = p0.DistanceTo(p1);
             double l1 = p0.DistanceTo(pm) + pm.DistanceTo(p1);
-            if (depth >= 4 && (l1 - l0 <= 1e-13 * Math.Max(l1, 1e-300) || depth >= 22))
+            if (depth >= 4 && (l1 - l0 <= 1e-9 * Math.Max(l1, 1e-300) || depth >= 22))
                 return l1 + (l1 - l0) / 3.0;
             return PieceLength(t0, p0, tm, pm, depth + 1) + PieceLength(tm, pm, t1, p1, depth + 1);
         }

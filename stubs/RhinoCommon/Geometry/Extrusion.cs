@@ -38,8 +38,9 @@ namespace Rhino.Geometry
             var pts = planarCurve.Tessellate(0, 0.1, 0, 0, 0);
             var n = Geom.Newell(pts);
             if (!n.Unitize()) return null;
+            double flat = 1e-8 * Math.Max(1, planarCurve.GetLength());
             foreach (var p in pts)
-                if (Math.Abs((p - pts[0]) * n) > 1e-8 * Math.Max(1, planarCurve.GetLength())) return null;
+                if (Math.Abs((p - pts[0]) * n) > flat) return null;
             if (Math.Abs(n.Z) > 1e-9 && n.Z < 0) n = -n;
             var start = planarCurve.PointAtStart;
             return new Extrusion(planarCurve.DuplicateCurve(), start, start + n * height, cap && planarCurve.IsClosed);
