@@ -74,7 +74,7 @@ namespace RhinoAIRender.Agent
                     py.SetVariable("args", args ?? new Dictionary<string, object>());
                     // These are preset so that a script which never assigns them still yields the
                     // default summary "done" and an empty id list.
-                    py.SetVariable("__summary__", "");
+                    py.SetVariable("__summary__", "done");
                     py.SetVariable("__ids__", new List<string>());
                     staged = new StagedWriter();
                     py.SetVariable("dtb", staged);
