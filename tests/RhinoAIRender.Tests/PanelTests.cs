@@ -45,8 +45,13 @@ public class PanelTests : IClassFixture<ServiceFixture>
         using var host = new HostSession(null, service, preStart: h => h.WriteAgentUiUrlOverride(service.AgentUrl));
         host.Send("DesignToolbox");
         host.WaitFor(@"\[page\] could not load " + System.Text.RegularExpressions.Regex.Escape(service.AgentUrl));
-        host.Send("Page location.href");
-        host.WaitFor("Page result: \"about:blank\"");
+        // The offline page replaces the failed one on a later UI tick.
+        for (int i = 0; i < 50 && !host.Output.Contains("Page result: \"about:blank\""); i++)
+        {
+            host.Send("Page location.href");
+            host.WaitFor("^Page result: ");
+        }
+        Assert.Contains("Page result: \"about:blank\"", host.Output);
         service.Start();
         host.Send("Page location.href='etoretry:'");
         host.WaitFor("PAGE __rhinoAgentInit ");
