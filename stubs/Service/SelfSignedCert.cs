@@ -12,7 +12,10 @@ namespace ServiceStandIn
         public static X509Certificate2 Create(IEnumerable<string> names)
         {
             var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            var req = new CertificateRequest("CN=web service stand-in", key, HashAlgorithmName.SHA256);
+            // A subject of its own per certificate: a client trusting two stand-ins (the service and the test host) finds
+            // each one's issuer by its subject name.
+            var req = new CertificateRequest("CN=web service stand-in " + Guid.NewGuid().ToString("N").Substring(0, 8), key,
+                HashAlgorithmName.SHA256);
             var san = new SubjectAlternativeNameBuilder();
             foreach (var n in names.Where(n => !string.IsNullOrEmpty(n)).Distinct(StringComparer.OrdinalIgnoreCase))
             {

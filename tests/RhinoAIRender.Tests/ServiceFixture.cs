@@ -29,7 +29,7 @@ public sealed class ServiceFixture : IDisposable
     }
 
     /// <summary>A service on a given address, started through a command prefix (e.g. inside a network namespace).</summary>
-    public ServiceFixture(string url, string[] prefix)
+    internal ServiceFixture(string url, string[] prefix)
     {
         BaseUrl = url;
         _prefix = prefix;

@@ -72,6 +72,11 @@ namespace Rhino.Runtime
             var tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
             lock (PromptLock) _prompt = tcs;
             RhinoApp.WriteLine(prompt);
+            // As at Rhino's prompts, the UI thread keeps running queued work (panels, pushes) while it waits.
+            while (IsUiThread && !tcs.Task.IsCompleted)
+            {
+                if (Queue.TryTake(out var next, 20)) RunGuarded(next);
+            }
             return tcs.Task.Result;
         }
 
