@@ -190,12 +190,34 @@ namespace RhinoAIRender.Agent.Cad
             for (int k = 0; k < order.Count; k++)
             {
                 if (opt.Abort != null && (k & 255) == 0 && opt.Abort()) return Stop(res, "aborted", grid, runs);
-                CadBand band = MakeBand(byRun[order[k]], pairA, pairB, rows);
+                double p0, p1;
+                CadBand band = MakeBand(byRun[order[k]], pairA, pairB, rows, out p0, out p1);
                 if (band == null) continue;
+                // A corner is closed once: a reach that runs into an earlier band's wall stops at
+                // that wall's near face, so two walls meeting at an L do not both fill the corner.
+                foreach (CadBand other in res.Bands) TrimReach(band, other, p0, p1, tolRad);
                 band.Id = id++;
                 res.Bands.Add(band);
             }
             return res;
+        }
+
+        // Where the earlier band's two faces cross this band's centre line, in this band's along
+        // coordinate; when that stretch lies in this band's reach past its faces (p0/p1) and within
+        // the other band's extent, the reach ends at the near face.
+        private static void TrimReach(CadBand band, CadBand other, double p0, double p1, double tolRad)
+        {
+            double dn = band.Dx * other.Nx + band.Dy * other.Ny;
+            if (AngleDiff(Math.Atan2(band.Dy, band.Dx), Math.Atan2(other.Dy, other.Dx)) <= tolRad || Math.Abs(dn) < 1e-9) return;
+            double c = band.Offset * (band.Nx * other.Nx + band.Ny * other.Ny);
+            double a = (other.LowOffset - c) / dn, b = (other.HighOffset - c) / dn;
+            double sA = Math.Min(a, b), sB = Math.Max(a, b);
+            double x, y;
+            band.Point((sA + sB) / 2.0, band.Offset, out x, out y);
+            double t = x * other.Dx + y * other.Dy;
+            if (t < other.S0 || t > other.S1) return;
+            if (sB > band.S0 && sA < p0) band.S0 = Math.Min(p0, Math.Max(band.S0, sB));
+            if (sA < band.S1 && sB > p1) band.S1 = Math.Max(p1, Math.Min(band.S1, sA));
         }
 
         // Scan's pair test, measured on the longer stroke a: the partner b's midpoint lies at a
@@ -290,8 +312,9 @@ namespace RhinoAIRender.Agent.Cad
             return gap <= maxGap;
         }
 
-        private static CadBand MakeBand(List<int> pairs, List<int> pairA, List<int> pairB, double[][] rows)
+        private static CadBand MakeBand(List<int> pairs, List<int> pairA, List<int> pairB, double[][] rows, out double p0, out double p1)
         {
+            p0 = p1 = 0;
             var seen = new HashSet<int>();
             var members = new List<int>();
             foreach (int p in pairs)
@@ -303,14 +326,16 @@ namespace RhinoAIRender.Agent.Cad
 
             // Direction: the length-weighted mean of the strokes' directions, each turned to
             // agree with the longest stroke, then folded so the heading lies in [0, π). The fold
-            // ignores a y of rounding size (sin π is not 0), so a horizontal band points along +x.
+            // ignores a y of rounding size, so a horizontal band points along +x.
             int longest = members[0];
             foreach (int m in members) if (rows[m][1] > rows[longest][1]) longest = m;
-            double rx = Math.Cos(rows[longest][0]), ry = Math.Sin(rows[longest][0]);
+            // Directions come from the stroke vectors, not the angle's cos/sin, so an axis-parallel
+            // band has an exact frame and its faces land exactly on the drawn lines.
+            double rx = (rows[longest][6] - rows[longest][4]) / rows[longest][1], ry = (rows[longest][7] - rows[longest][5]) / rows[longest][1];
             double sx = 0, sy = 0;
             foreach (int m in members)
             {
-                double dx = Math.Cos(rows[m][0]), dy = Math.Sin(rows[m][0]);
+                double dx = (rows[m][6] - rows[m][4]) / rows[m][1], dy = (rows[m][7] - rows[m][5]) / rows[m][1];
                 if (dx * rx + dy * ry < 0) { dx = -dx; dy = -dy; }
                 sx += rows[m][1] * dx;
                 sy += rows[m][1] * dy;
@@ -349,7 +374,7 @@ namespace RhinoAIRender.Agent.Cad
             // along a face stroke by at most one thickness, so an outer face running on to a
             // corner closes it, yet one long stroke shared by several bands does not stretch
             // each of them over its whole length.
-            double p0 = double.MaxValue, p1 = double.MinValue;
+            p0 = double.MaxValue; p1 = double.MinValue;
             foreach (int p in pairs)
             {
                 double[] a = rows[pairA[p]], b = rows[pairB[p]];

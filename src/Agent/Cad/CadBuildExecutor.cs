@@ -87,7 +87,7 @@ namespace RhinoAIRender.Agent.Cad
                     perOpLayers[op.Id] = layers;
                     foreach (string l in layers) selection.Add(l);
                 }
-                else if (op.Op == "hygiene")
+                else if (op.Op == "hygiene" || op.Op == "collect_evidence")
                 {
                     HashSet<string> layers = ResolveLayers(op, plan, entry, unresolved);
                     perOpLayers[op.Id] = layers;
@@ -232,8 +232,10 @@ namespace RhinoAIRender.Agent.Cad
                 {
                     HashSet<string> l;
                     // Ops with no entry, meaning unfiltered label_regions and every non-layer op,
-                    // receive null, which leaves them unfiltered.
-                    return perOpLayers.TryGetValue(op.Id, out l) ? l : null;
+                    // receive null, which leaves them unfiltered; a blocks_to_solids class asks
+                    // with its own layers, which resolve like an op's.
+                    return perOpLayers.TryGetValue(op.Id, out l) ? l
+                        : op.Op == "blocks_to_solids" ? ResolveLayers(op, plan, entry, new List<string>()) : null;
                 }, iopt);
             if (!run.Ok)
             {
