@@ -188,55 +188,67 @@ namespace Grasshopper.Kernel
         }
     }
 
-    public class GH_InputParamManager
+    /// <summary>Adds the component's inputs or outputs; the two managers differ only in which list they fill.</summary>
+    public abstract class GH_ParamManager
     {
-        private readonly GH_Component _owner;
+        private protected readonly GH_Component _owner;
+        private readonly bool _input;
 
-        internal GH_InputParamManager(GH_Component owner)
+        private protected GH_ParamManager(GH_Component owner, bool input)
         {
             _owner = owner;
+            _input = input;
         }
 
-        public IGH_Param this[int index] => _owner.Params.Input[index];
+        private List<IGH_Param> Params => _input ? _owner.Params.Input : _owner.Params.Output;
 
-        public int ParamCount => _owner.Params.Input.Count;
+        public IGH_Param this[int index] => Params[index];
+
+        public int ParamCount => Params.Count;
 
         public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) =>
             Add(new Param_Number(), name, nickname, description, access);
 
-        public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default) =>
-            Add(new Param_Number(), name, nickname, description, access, @default);
-
         public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) =>
             Add(new Param_Integer(), name, nickname, description, access);
-
-        public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default) =>
-            Add(new Param_Integer(), name, nickname, description, access, @default);
 
         public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) =>
             Add(new Param_String(), name, nickname, description, access);
 
-        public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default) =>
-            Add(new Param_String(), name, nickname, description, access, @default);
-
         public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) =>
             Add(new Param_Boolean(), name, nickname, description, access);
-
-        public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default) =>
-            Add(new Param_Boolean(), name, nickname, description, access, @default);
 
         public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) =>
             Add(new Param_GenericObject(), name, nickname, description, access);
 
-        private int Add(IGH_Param param, string name, string nickname, string description, GH_ParamAccess access)
+        private protected int Add(IGH_Param param, string name, string nickname, string description, GH_ParamAccess access)
         {
             param.Name = name;
             param.NickName = nickname;
             param.Description = description;
             param.Access = access;
-            _owner.AddParam(param, true);
-            return _owner.Params.Input.Count - 1;
+            _owner.AddParam(param, _input);
+            return Params.Count - 1;
         }
+    }
+
+    public class GH_InputParamManager : GH_ParamManager
+    {
+        internal GH_InputParamManager(GH_Component owner) : base(owner, true)
+        {
+        }
+
+        public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default) =>
+            Add(new Param_Number(), name, nickname, description, access, @default);
+
+        public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default) =>
+            Add(new Param_Integer(), name, nickname, description, access, @default);
+
+        public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default) =>
+            Add(new Param_String(), name, nickname, description, access, @default);
+
+        public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default) =>
+            Add(new Param_Boolean(), name, nickname, description, access, @default);
 
         private int Add<TGoo>(GH_PersistentParam<TGoo> param, string name, string nickname, string description,
             GH_ParamAccess access, object @default) where TGoo : class, IGH_Goo
@@ -247,42 +259,10 @@ namespace Grasshopper.Kernel
         }
     }
 
-    public class GH_OutputParamManager
+    public class GH_OutputParamManager : GH_ParamManager
     {
-        private readonly GH_Component _owner;
-
-        internal GH_OutputParamManager(GH_Component owner)
+        internal GH_OutputParamManager(GH_Component owner) : base(owner, false)
         {
-            _owner = owner;
-        }
-
-        public IGH_Param this[int index] => _owner.Params.Output[index];
-
-        public int ParamCount => _owner.Params.Output.Count;
-
-        public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-            Add(new Param_Number(), name, nickname, description, access);
-
-        public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-            Add(new Param_Integer(), name, nickname, description, access);
-
-        public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-            Add(new Param_String(), name, nickname, description, access);
-
-        public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-            Add(new Param_Boolean(), name, nickname, description, access);
-
-        public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-            Add(new Param_GenericObject(), name, nickname, description, access);
-
-        private int Add(IGH_Param param, string name, string nickname, string description, GH_ParamAccess access)
-        {
-            param.Name = name;
-            param.NickName = nickname;
-            param.Description = description;
-            param.Access = access;
-            _owner.AddParam(param, false);
-            return _owner.Params.Output.Count - 1;
         }
     }
 }

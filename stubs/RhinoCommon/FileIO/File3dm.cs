@@ -339,8 +339,7 @@ namespace Rhino.FileIO
                 FloatParseHandling = FloatParseHandling.Double,
                 MaxDepth = 256
             };
-            settings.Converters.Add(new Point3dConverter());
-            settings.Converters.Add(new Vector3dConverter());
+            settings.Converters.Add(new XyzConverter());
             return JsonSerializer.Create(settings);
         }
 
@@ -448,41 +447,26 @@ namespace Rhino.FileIO
             }
         }
 
-        private sealed class Point3dConverter : JsonConverter<Point3d>
+        /// <summary>Points and vectors as [x, y, z].</summary>
+        private sealed class XyzConverter : JsonConverter
         {
-            public override void WriteJson(JsonWriter writer, Point3d value, JsonSerializer serializer)
+            public override bool CanConvert(Type objectType) => objectType == typeof(Point3d) || objectType == typeof(Vector3d);
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
             {
+                var p = value is Vector3d v ? new Point3d(v.X, v.Y, v.Z) : (Point3d)value;
                 writer.WriteStartArray();
-                writer.WriteValue(value.X);
-                writer.WriteValue(value.Y);
-                writer.WriteValue(value.Z);
+                writer.WriteValue(p.X);
+                writer.WriteValue(p.Y);
+                writer.WriteValue(p.Z);
                 writer.WriteEndArray();
             }
 
-            public override Point3d ReadJson(JsonReader reader, Type objectType, Point3d existingValue, bool hasExistingValue,
-                JsonSerializer serializer)
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
             {
                 var a = JArray.Load(reader);
-                return new Point3d((double)a[0], (double)a[1], (double)a[2]);
-            }
-        }
-
-        private sealed class Vector3dConverter : JsonConverter<Vector3d>
-        {
-            public override void WriteJson(JsonWriter writer, Vector3d value, JsonSerializer serializer)
-            {
-                writer.WriteStartArray();
-                writer.WriteValue(value.X);
-                writer.WriteValue(value.Y);
-                writer.WriteValue(value.Z);
-                writer.WriteEndArray();
-            }
-
-            public override Vector3d ReadJson(JsonReader reader, Type objectType, Vector3d existingValue, bool hasExistingValue,
-                JsonSerializer serializer)
-            {
-                var a = JArray.Load(reader);
-                return new Vector3d((double)a[0], (double)a[1], (double)a[2]);
+                double x = (double)a[0], y = (double)a[1], z = (double)a[2];
+                return objectType == typeof(Vector3d) ? new Vector3d(x, y, z) : new Point3d(x, y, z);
             }
         }
     }
