@@ -48,9 +48,10 @@ namespace RhinoAIRender.Agent
         }
 
         /// <summary>
-        /// Snapshot of the document: its identity, the object and layer counts, and an
-        /// order-independent digest of the object and layer ids (an added or deleted object or
-        /// layer changes it; undoing that change restores it).
+        /// Snapshot of the document: its identity, the object, layer and render material counts, and an
+        /// order-independent digest of the object and layer ids and the objects' runtime serial numbers
+        /// (an added, deleted, replaced or modified object, or an added or deleted layer, changes it;
+        /// undoing that change restores it).
         /// </summary>
         internal sealed class DocState
         {
@@ -58,6 +59,7 @@ namespace RhinoAIRender.Agent
             internal bool Readable;
             internal int Objects;
             internal int Layers;
+            internal int RenderMaterials;
             internal ulong ObjectIds;
             internal ulong LayerIds;
         }
@@ -118,8 +120,9 @@ namespace RhinoAIRender.Agent
                 state.DocSerial = doc.RuntimeSerialNumber;
                 state.Objects = doc.Objects.Count;
                 state.Layers = doc.Layers.Count;
+                state.RenderMaterials = doc.RenderMaterials.Count;
                 foreach (RhinoObject o in DocObjectEnumeration.ListVisible(doc))
-                    state.ObjectIds += Digest(o.Id);
+                    state.ObjectIds += Digest(o.Id) ^ (o.RuntimeSerialNumber * 0xD6E8FEB86659FD93UL);
                 foreach (Layer l in doc.Layers)
                     if (l != null) state.LayerIds += Digest(l.Id);
                 state.Readable = true;
@@ -226,7 +229,7 @@ namespace RhinoAIRender.Agent
             if (before == null || after == null || !before.Readable || !after.Readable) return false;
             if (before.DocSerial != after.DocSerial) return false;
             return before.Objects != after.Objects || before.Layers != after.Layers
-                || before.ObjectIds != after.ObjectIds || before.LayerIds != after.LayerIds;
+                || before.RenderMaterials != after.RenderMaterials || before.ObjectIds != after.ObjectIds || before.LayerIds != after.LayerIds;
         }
 
         // The failure keeps the original data (reports read it) and write mode, with the rollback details added.

@@ -100,6 +100,23 @@ public class ScriptToolTests : IClassFixture<ServiceFixture>
     }
 
     [Fact]
+    public void FailingScriptThatMovesAnExistingObjectLeavesItWhereItWas()
+    {
+        using var host = SignedIn();
+        var line = Python(host, "import Rhino\n__ids__ = str(scriptcontext.doc.Objects.AddLine(Rhino.Geometry.Point3d(0, 0, 0), Rhino.Geometry.Point3d(3, 0, 0)))");
+        string id = (string)Assert.Single(line["objectIds"]);
+        var failed = Python(host,
+            "import Rhino, System\n" +
+            "g = scriptcontext.doc.Objects.FindId(System.Guid(args['id'])).Geometry.Duplicate()\n" +
+            "g.Translate(Rhino.Geometry.Vector3d(100, 0, 0))\n" +
+            "scriptcontext.doc.Objects.Replace(System.Guid(args['id']), g)\n" +
+            "raise ValueError('after the move')", new { id });
+        Assert.Equal("script_error", (string)failed["code"]);
+        host.Send("List");
+        host.WaitFor($"^object {id} Curve layer=Default name= min=0,0,0 max=3,0,0");
+    }
+
+    [Fact]
     public void CSharpScriptPrintsAndAddsThroughTheStagedWriterAndCompileErrorsAreNamed()
     {
         using var host = SignedIn();

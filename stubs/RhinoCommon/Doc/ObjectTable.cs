@@ -267,7 +267,8 @@ namespace Rhino.DocObjects.Tables
         public bool Replace(Guid objectId, GeometryBase geometry) => Replace(objectId, geometry, false);
 
         /// <summary>Swaps the object's geometry; the object keeps its id, attributes and place in the order. The
-        /// table holds a new RhinoObject afterwards (find it again by id).</summary>
+        /// table holds a new RhinoObject with a new runtime serial number afterwards (find it again by id); Undo
+        /// brings the old one back.</summary>
         public bool Replace(Guid objectId, GeometryBase geometry, bool ignoreModes)
         {
             var old = FindId(objectId);
@@ -284,6 +285,7 @@ namespace Rhino.DocObjects.Tables
             {
                 replacement = new RhinoObject(_doc, old.Id, geometry.Duplicate(), old.CommittedAttributes.Duplicate());
             }
+            replacement.RuntimeSerialNumber = ++_nextSerial;
             Swap(old, replacement);
             _doc.RecordUndo(() => Swap(replacement, old));
             return true;
@@ -291,7 +293,6 @@ namespace Rhino.DocObjects.Tables
 
         private void Swap(RhinoObject current, RhinoObject next)
         {
-            next.RuntimeSerialNumber = current.RuntimeSerialNumber;
             next.Selected = current.Selected;
             next.IsDeleted = false;
             int i = _live.IndexOf(current);
@@ -317,11 +318,14 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
 
-        private void SetAttributes(RhinoObject obj, ObjectAttributes next)
+        // A modified object counts as a new one (a new runtime serial number); Undo puts the old number back.
+        private void SetAttributes(RhinoObject obj, ObjectAttributes next, uint serial = 0)
         {
             var old = obj.CommittedAttributes;
+            uint oldSerial = obj.RuntimeSerialNumber;
             obj.CommittedAttributes = next;
-            _doc.RecordUndo(() => SetAttributes(obj, old));
+            obj.RuntimeSerialNumber = serial != 0 ? serial : ++_nextSerial;
+            _doc.RecordUndo(() => SetAttributes(obj, old, oldSerial));
             _doc.OnModifyAttributes(obj, old, next);
         }
 
