@@ -13,21 +13,17 @@ namespace ServiceStandIn
     public sealed class Options
     {
         public const string Usage =
-            "usage: Service [--url https://IP:PORT] [--cert-out FILE] [--ca-bundle-out FILE] [--san HOST|IP]...\n" +
-            "               [--account user:password[:nickname]]... [--files DIR] [--agent-path /path/]...\n" +
-            "               [--storage-endpoint HOST[:PORT]] [--bucket NAME]";
+            "usage: Service [--url https://IP:PORT] [--cert-out FILE] [--ca-bundle-out FILE]\n" +
+            "               [--account user:password[:nickname]]... [--files DIR]";
 
         public IPAddress ListenIp = IPAddress.Loopback;
         public string ListenHost = "127.0.0.1";
         public int Port;
         public string CertOut;
         public string CaBundleOut;
-        public List<string> Sans = new List<string>();
         public List<Account> Accounts = new List<Account>();
         public string FilesDir;
         public List<string> AgentPaths = new List<string> { "/rhino/agent/", "/rhino/agent-beta/" };
-        public string StorageEndpoint;
-        public string Bucket;
 
         public static Options Parse(string[] args)
         {
@@ -45,16 +41,8 @@ namespace ServiceStandIn
                     case "--url": o.SetUrl(Next()); break;
                     case "--cert-out": o.CertOut = Next(); break;
                     case "--ca-bundle-out": o.CaBundleOut = Next(); break;
-                    case "--san": o.Sans.Add(Next()); break;
                     case "--account": o.Accounts.Add(ParseAccount(Next())); break;
                     case "--files": o.FilesDir = Path.GetFullPath(Next()); break;
-                    case "--agent-path":
-                        var p = Next();
-                        if (!p.StartsWith("/")) throw new ArgumentException("--agent-path must start with /");
-                        o.AgentPaths.Add(p);
-                        break;
-                    case "--storage-endpoint": o.StorageEndpoint = Next(); break;
-                    case "--bucket": o.Bucket = Next(); break;
                     default: throw new ArgumentException("unknown option " + a);
                 }
             }

@@ -20,14 +20,10 @@ catch (ArgumentException ex)
     return 2;
 }
 
-// Storage host named by the ticket: the given endpoint, or this service's own address (its port is known after start).
-string storageHostName = opt.StorageEndpoint != null ? HostOf(opt.StorageEndpoint) : opt.ListenHost;
-string bucket = opt.Bucket ?? (IPAddress.TryParse(storageHostName, out _) ? storageHostName.Split('.')[0] : "dtb-uploads");
+// Storage host named by the ticket: this service's own address (its port is known after start); the bucket is its first label.
+string bucket = opt.ListenHost.Split('.')[0];
 
-var names = new List<string> { "127.0.0.1", "localhost", opt.ListenHost, storageHostName };
-if (!IPAddress.TryParse(storageHostName, out _) && !storageHostName.StartsWith(bucket + ".", StringComparison.OrdinalIgnoreCase))
-    names.Add(bucket + "." + storageHostName);
-names.AddRange(opt.Sans);
+var names = new List<string> { "127.0.0.1", "localhost", opt.ListenHost };
 var cert = SelfSignedCert.Create(names);
 SelfSignedCert.Write(cert, opt.CertOut, opt.CaBundleOut);
 
@@ -197,7 +193,7 @@ await app.StartAsync();
 var addr = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
 int port = new Uri(addr).Port;
 string self = HostPort(opt.ListenHost, port);
-storageEndpoint = opt.StorageEndpoint != null ? StripScheme(opt.StorageEndpoint) : self;
+storageEndpoint = self;
 string qualified = storageEndpoint.StartsWith(bucket + ".", StringComparison.OrdinalIgnoreCase) ? storageEndpoint : bucket + "." + storageEndpoint;
 objectBase = "https://" + qualified + "/";
 Console.WriteLine("listening https://" + (opt.ListenIp.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? "[" + opt.ListenHost + "]" : opt.ListenHost) + ":" + port);
@@ -222,17 +218,6 @@ static IResult OssError(int status, string code, string message) =>
         + "</Message></Error>\n", "application/xml", Encoding.UTF8, status);
 
 static async Task<IFormCollection> ReadForm(HttpContext ctx) => ctx.Request.HasFormContentType ? await ctx.Request.ReadFormAsync() : null;
-
-static string StripScheme(string endpoint)
-{
-    string h = endpoint.Trim();
-    int s = h.IndexOf("://", StringComparison.Ordinal);
-    if (s >= 0) h = h.Substring(s + 3);
-    int slash = h.IndexOf('/');
-    return slash >= 0 ? h.Substring(0, slash) : h;
-}
-
-static string HostOf(string endpoint) => new Uri("https://" + StripScheme(endpoint)).Host.Trim('[', ']');
 
 static string HostPort(string host, int port)
 {

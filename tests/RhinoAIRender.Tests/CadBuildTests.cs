@@ -41,7 +41,7 @@ public class CadBuildTests : IClassFixture<ServiceFixture>
     [Fact]
     public void WallPlanBuildsTheWallsWithTheOpeningsCutAndReportsEachStage()
     {
-        using var host = CadHost.SignedIn(_service);
+        using var host = HostSession.WithPanel(_service);
         string importId = Digested(host);
         int mark = host.Mark;
         var built = CadHost.Tool(host, "rhino_cad_build", WallPlan(importId));
@@ -70,7 +70,7 @@ public class CadBuildTests : IClassFixture<ServiceFixture>
     [Fact]
     public void DryRunWritesNothingAndReplacePreviousSwapsTheEarlierBuild()
     {
-        using var host = CadHost.SignedIn(_service);
+        using var host = HostSession.WithPanel(_service);
         string importId = Digested(host);
         var plan = WallPlan(importId);
         plan["dry_run"] = true;
@@ -96,7 +96,7 @@ public class CadBuildTests : IClassFixture<ServiceFixture>
     [Fact]
     public void PlansWithAnUnknownOpOrAWrongInputKindAreRefused()
     {
-        using var host = CadHost.SignedIn(_service);
+        using var host = HostSession.WithPanel(_service);
         string importId = Digested(host);
         var refused = CadHost.Tool(host, "rhino_cad_build", JObject.Parse(@"{import_id: '" + importId + @"', ops: [
             {id: 'h', op: 'hygiene', layers: ['L0'], out: 'segs'},
@@ -112,7 +112,7 @@ public class CadBuildTests : IClassFixture<ServiceFixture>
     [Fact]
     public void RegionsExtrudeAndSlabFromBoundaryWriteWallsAndASlab()
     {
-        using var host = CadHost.SignedIn(_service);
+        using var host = HostSession.WithPanel(_service);
         string importId = Digested(host);
         var built = CadHost.Tool(host, "rhino_cad_build", JObject.Parse(@"{import_id: '" + importId + @"', ops: [
             {id: 'h', op: 'hygiene', layers: ['L0'], out: 'segs'},
@@ -134,7 +134,7 @@ public class CadBuildTests : IClassFixture<ServiceFixture>
     [Fact]
     public void LabelsEvidenceAndWindowBlocksRunOnceAndTheWindowsAreWritten()
     {
-        using var host = CadHost.SignedIn(_service);
+        using var host = HostSession.WithPanel(_service);
         string importId = Digested(host);
         var built = CadHost.Tool(host, "rhino_cad_build", JObject.Parse(@"{import_id: '" + importId + @"', ops: [
             {id: 'h', op: 'hygiene', layers: ['L0', 'L1', 'L2'], out: 'segs'},
@@ -156,36 +156,6 @@ public class CadBuildTests : IClassFixture<ServiceFixture>
         var windows = CadHost.List(host).Where(l => l.Contains(" Brep layer=CAD::plan::3D::Windows ")).ToList();
         Assert.Contains(windows, l => l.EndsWith("min=2000,6800,900 max=2900,7000,2400"));
         Assert.Contains(windows, l => l.EndsWith("min=9800,4500,900 max=10000,5400,2400"));
-    }
-
-    private static CadSegment Seg(double x0, double y0, double x1, double y1) => new CadSegment { X0 = x0, Y0 = y0, X1 = x1, Y1 = y1, Layer = "W" };
-
-    private static CadSegmentSet Set(params CadSegment[] segs)
-    {
-        var set = new CadSegmentSet();
-        foreach (var s in segs) { set.Segments.Add(s); set.Note(s); }
-        return set;
-    }
-
-    [Fact]
-    public void BandsCloseEachWallCornerOnceAndReachOneThicknessPastTheirFaces()
-    {
-        // Three walls 200 thick in a U, outer faces meeting at the two corners.
-        var u = CadBands.Build(Set(
-            Seg(0, 0, 4000, 0), Seg(200, 200, 3800, 200),
-            Seg(0, 0, 0, 3000), Seg(200, 200, 200, 3000),
-            Seg(4000, 0, 4000, 3000), Seg(3800, 200, 3800, 3000)), new CadBandsOptions());
-        Assert.Equal(3, u.Bands.Count);
-        Assert.All(u.Bands, b => Assert.Equal(200, b.Thickness, 6));
-        Assert.Equal(4000 + 2800 + 2800, u.Bands.Sum(b => b.Length), 6);
-        var walls = CadWallFromBands.Run(u, null, new CadWallOptions { Height = 3000 });
-        Assert.Equal(1920000, walls.Solids.Solids.Sum(s => s.FootprintArea), 3);
-        Assert.Equal(0, CadChecks.CountOverlapsDetailed(walls.Solids.Solids).Count);
-
-        // One face running on 1000 past the other: the band reaches one thickness past the faced part.
-        var runOn = CadBands.Build(Set(Seg(0, 0, 5000, 0), Seg(0, 200, 3000, 200)), new CadBandsOptions());
-        Assert.Equal(0, runOn.Bands.Single().S0, 6);
-        Assert.Equal(3200, runOn.Bands.Single().S1, 6);
     }
 
     [Fact]

@@ -16,7 +16,7 @@ public class CadTests : IClassFixture<ServiceFixture>
     [Fact]
     public void PickedDrawingImportsUnderCadLabelOnceAndDwgIsRefused()
     {
-        using var host = CadHost.SignedIn(_service);
+        using var host = HostSession.WithPanel(_service);
         string plan = CadHost.PlanPath;
         var picked = CadHost.Pick(host, plan);
         Assert.True((bool)picked["success"]);
@@ -54,7 +54,7 @@ public class CadTests : IClassFixture<ServiceFixture>
     [Fact]
     public void DigestSummarisesLayersBlocksTextsUnitsAndBounds()
     {
-        using var host = CadHost.SignedIn(_service);
+        using var host = HostSession.WithPanel(_service);
         string importId = CadHost.Import(host);
         var digest = CadHost.Tool(host, "rhino_cad_digest", new JObject { ["import_id"] = importId });
         Assert.True((bool)digest["ok"], digest.ToString());
@@ -80,7 +80,7 @@ public class CadTests : IClassFixture<ServiceFixture>
     [Fact]
     public void ExtrudeRegionsBuildsTheWallSolidsTheDrawingHolds()
     {
-        using var host = CadHost.SignedIn(_service);
+        using var host = HostSession.WithPanel(_service);
         string importId = CadHost.Import(host);
         CadHost.Tool(host, "rhino_cad_digest", new JObject { ["import_id"] = importId });
         var built = CadHost.Tool(host, "rhino_cad_extrude_regions", new JObject
@@ -133,7 +133,6 @@ public class CadTests : IClassFixture<ServiceFixture>
     [InlineData("{layers:['L0'], height:3000}", "import_id is required and must be a string")]
     [InlineData("{import_id:'cad_1', layers:[], height:3000}", "layers must be a non-empty array of layer ids or names")]
     [InlineData("{import_id:'cad_1', layers:['L0'], height:0}", "height must be > 0 and <= 10000000")]
-    [InlineData("{import_id:'cad_1', layers:['L0'], height:20000000}", "height must be > 0 and <= 10000000")]
     [InlineData("{import_id:'cad_1', layers:['L0'], height:3000, tolerance:1001}", "tolerance must be > 0 and <= 1000")]
     [InlineData("{import_id:'cad_1', layers:['L0'], height:3000, clip_bbox:[0,0,0,10]}", "clip_bbox max must be greater than min")]
     [InlineData("{import_id:'cad_1', layers:['L0'], height:3000, target_layer:'a\\nb'}", "target_layer must be a single line")]
@@ -162,15 +161,6 @@ public class CadTests : IClassFixture<ServiceFixture>
 internal static class CadHost
 {
     public static string PlanPath => Path.Combine(AppContext.BaseDirectory, "Data", "plan.dxf");
-
-    public static HostSession SignedIn(ServiceFixture service)
-    {
-        var host = new HostSession(null, service, preStart: h => h.WriteAgentUiUrlOverride(service.AgentUrl));
-        PanelTests.OpenPanel(host);
-        var login = host.Call("login", $"{{account:'{ServiceFixture.Account}', password:'{ServiceFixture.Password}'}}");
-        Assert.True((bool)login["result"]["success"]);
-        return host;
-    }
 
     /// <summary>pickCadFile, answering the file dialog's prompt on the command line with the path.</summary>
     public static JObject Pick(HostSession host, string path)

@@ -18,14 +18,7 @@ public class DocumentToolTests : IClassFixture<ServiceFixture>, IClassFixture<Te
         _testHost = testHost;
     }
 
-    private HostSession Start(bool signIn = true)
-    {
-        var host = new HostSession(null, _service, caBundle: _testHost.CaBundleWith(_service),
-            preStart: h => h.WriteAgentUiUrlOverride(_service.AgentUrl));
-        PanelTests.OpenPanel(host);
-        if (signIn) Assert.True((bool)host.Call("login", $"{{account:'{ServiceFixture.Account}', password:'{ServiceFixture.Password}'}}")["result"]["success"]);
-        return host;
-    }
+    private HostSession Start(bool signIn = true) => HostSession.WithPanel(_service, signIn, _testHost.CaBundleWith(_service));
 
     private static JObject Tool(HostSession host, string source, string args, string more = "") =>
         (JObject)host.Call("executeTool", "{source:'" + source + "', args:" + args + more + "}")["result"];
@@ -61,7 +54,7 @@ public class DocumentToolTests : IClassFixture<ServiceFixture>, IClassFixture<Te
     {
         using var host = Start(signIn: false);
         Assert.Equal("auth_required", (string)Tool(host, "native", "{size:5}", ", name:'rhino_create_box'")["code"]);
-        host.Call("login", $"{{account:'{ServiceFixture.Account}', password:'{ServiceFixture.Password}'}}");
+        host.SignIn();
         int mark = host.Mark;
         host.Send("Page dtb.call('executeTool', {source:'native', name:'rhino_create_box', args:{size:2}}); "
             + "dtb.call('executeTool', {source:'native', name:'rhino_create_box', args:{size:3}})");
@@ -78,7 +71,7 @@ public class DocumentToolTests : IClassFixture<ServiceFixture>, IClassFixture<Te
     {
         using var host = Start(signIn: false);
         Assert.Equal("auth_required", (string)Tool(host, "capture", "{viewport:'Top'}")["code"]);
-        host.Call("login", $"{{account:'{ServiceFixture.Account}', password:'{ServiceFixture.Password}'}}");
+        host.SignIn();
         Assert.True((bool)Tool(host, "import", $"{{model_url:'{_testHost.BaseUrl}/files/cubes.glb'}}")["ok"]);   // 5 m along x
 
         int mark = host.Mark;

@@ -20,14 +20,6 @@ public class GrasshopperTests : IClassFixture<ServiceFixture>
 
     public GrasshopperTests(ServiceFixture service) => _service = service;
 
-    private HostSession SignedIn()
-    {
-        var host = new HostSession(null, _service, preStart: h => h.WriteAgentUiUrlOverride(_service.AgentUrl));
-        PanelTests.OpenPanel(host);
-        Assert.True((bool)host.Call("login", $"{{account:'{ServiceFixture.Account}', password:'{ServiceFixture.Password}'}}")["result"]["success"]);
-        return host;
-    }
-
     private static JObject Tool(HostSession host, string source, string name, object args) =>
         (JObject)host.Call("executeTool", JsonConvert.SerializeObject(new { source, name, args }))["result"];
 
@@ -45,7 +37,7 @@ public class GrasshopperTests : IClassFixture<ServiceFixture>
     [Fact]
     public void GhActiveTurnsTrueOnceTheEditorHasADocument()
     {
-        using var host = SignedIn();
+        using var host = HostSession.WithPanel(_service);
         Assert.False((bool)host.Call("ghActive")["result"]["active"]);
         host.Send("_Grasshopper");
         Assert.True((bool)host.Call("ghActive")["result"]["active"]);
@@ -54,7 +46,7 @@ public class GrasshopperTests : IClassFixture<ServiceFixture>
     [Fact]
     public void ScriptComponentsRunTheirCodeAndStayOnTheCanvas()
     {
-        using var host = SignedIn();
+        using var host = HostSession.WithPanel(_service);
         var py = Tool(host, "gh_py", "gh_python3",
             new { code = "print('printed')\nout = 'hello ' + str(6*7)", position = new[] { 300, 120 }, nickname = "Hi" });
         Assert.True((bool)py["ok"], py.ToString());
@@ -69,7 +61,7 @@ public class GrasshopperTests : IClassFixture<ServiceFixture>
     [Fact]
     public void FailingScriptsAreTakenOffTheCanvas()
     {
-        using var host = SignedIn();
+        using var host = HostSession.WithPanel(_service);
         Assert.Equal("script_error", (string)Tool(host, "gh_py", "gh_python3", new { code = "print('so far')\nraise ValueError('boom')" })["code"]);
         Assert.Equal("csharp_error", (string)Tool(host, "gh_py", "gh_csharp_script", new { code = "throw new Exception(\"bad\");" })["code"]);
         Assert.Equal("csharp_error", (string)Tool(host, "gh_py", "gh_csharp_script", new { code = "int x = ;" })["code"]);
@@ -82,7 +74,7 @@ public class GrasshopperTests : IClassFixture<ServiceFixture>
     [Fact]
     public void PresetMergesAtThePositionWithNewIdsAndSolves()
     {
-        using var host = SignedIn();
+        using var host = HostSession.WithPanel(_service);
         var first = Tool(host, "gh_tpl", "gh_tpl",
             new { definition_b64 = Convert.ToBase64String(File.ReadAllBytes(Preset)), position = new[] { 500, 400 }, preset_id = "slider-panel" });
         Assert.True((bool)first["ok"], first.ToString());
@@ -99,7 +91,7 @@ public class GrasshopperTests : IClassFixture<ServiceFixture>
     [Fact]
     public void PresetSourceRulesAndFailuresLeaveTheCanvasAlone()
     {
-        using var host = SignedIn();
+        using var host = HostSession.WithPanel(_service);
         string empty = "<Archive name='Root'><chunks count='1'><chunk name='Definition'><chunks count='1'><chunk name='DefinitionObjects'>"
                        + "<items count='1'><item name='ObjectCount' type_name='gh_int32'>0</item></items></chunk></chunks></chunk></chunks></Archive>";
         string unknownKind = File.ReadAllText(Preset).Replace("b0ba2e4e-8b9a-4008-ab97-70ea866132db", "00000000-0000-0000-0000-000000000001");

@@ -51,6 +51,18 @@ public sealed class HostSession : IDisposable
         _cursor = 0;
     }
 
+    /// <summary>A host with the panel open on the service's agent page, signed in unless <paramref name="signIn"/> is false.</summary>
+    public static HostSession WithPanel(ServiceFixture service, bool signIn = true, string caBundle = null, string home = null)
+    {
+        var host = new HostSession(home, service, caBundle: caBundle, preStart: h => h.WriteAgentUiUrlOverride(service.AgentUrl));
+        PanelTests.OpenPanel(host);
+        if (signIn) host.SignIn();
+        return host;
+    }
+
+    public void SignIn() =>
+        Xunit.Assert.True((bool)Call("login", $"{{account:'{ServiceFixture.Account}', password:'{ServiceFixture.Password}'}}")["result"]["success"]);
+
     /// <summary>Where the next search starts; Rewind(mark) searches again from there (for output that arrives in either order).</summary>
     public int Mark
     {

@@ -22,15 +22,7 @@ public class ImageTests : IClassFixture<ServiceFixture>, IClassFixture<TestHostF
         _testHost = testHost;
     }
 
-    private HostSession Start(string home = null, string caBundle = null)
-    {
-        var host = new HostSession(home, _service, preStart: h => h.WriteAgentUiUrlOverride(_service.AgentUrl), caBundle: caBundle);
-        PanelTests.OpenPanel(host);
-        return host;
-    }
-
-    private static void Login(HostSession host) =>
-        Assert.True((bool)host.Call("login", $"{{account:'{ServiceFixture.Account}', password:'{ServiceFixture.Password}'}}")["result"]["success"]);
+    private HostSession Start(string home = null, string caBundle = null) => HostSession.WithPanel(_service, false, caBundle, home);
 
     private static string B64(string file) => Convert.ToBase64String(File.ReadAllBytes(Path.Combine(Data, file)));
 
@@ -74,7 +66,7 @@ public class ImageTests : IClassFixture<ServiceFixture>, IClassFixture<TestHostF
     public void UploadImageStoresPngJpegAndDataUrlBytesAsSent()
     {
         using var host = Start();
-        Login(host);
+        host.SignIn();
         foreach (var (file, data) in new[]
                  {
                      ("image-small.png", B64("image-small.png")),
@@ -94,7 +86,7 @@ public class ImageTests : IClassFixture<ServiceFixture>, IClassFixture<TestHostF
     public void UploadImageRefusesEmptyNonImageAndOversizeData()
     {
         using var host = Start();
-        Login(host);
+        host.SignIn();
         string Error(string data) => (string)host.Call("uploadImage", "{data:" + data + "}")["result"]["error"];
         Assert.Equal("no image data", Error("''"));
         Assert.Equal("empty image", Error("'data:image/png;base64,'"));
@@ -123,7 +115,7 @@ public class ImageTests : IClassFixture<ServiceFixture>, IClassFixture<TestHostF
     public void PickImagesPreviewsPreparesUploadsAndCachesEachImage()
     {
         using var host = Start();
-        Login(host);
+        host.SignIn();
         int mark = host.Mark;
         var r = Pick(host, Path.Combine(Data, "image-large.png") + ";" + Path.Combine(Data, "image-small.jpg"))[0];
         Assert.True((bool)r["success"], r.ToString());
@@ -156,7 +148,7 @@ public class ImageTests : IClassFixture<ServiceFixture>, IClassFixture<TestHostF
     {
         using var host = Start();
         Assert.Equal("auth_required", (string)host.Call("pickImages")["result"]["code"]);
-        Login(host);
+        host.SignIn();
 
         // A second pickImages while the dialog of the first is open is busy; the first is then cancelled.
         var both = Pick(host, "", calls: 2);
@@ -215,7 +207,7 @@ public class ImageTests : IClassFixture<ServiceFixture>, IClassFixture<TestHostF
     public void ImageCacheStatsCountsAndClearRemoves()
     {
         using var host = Start();
-        Login(host);
+        host.SignIn();
         var png = host.Call("uploadImage", "{data:'" + B64("image-small.png") + "'}")["result"];
         var jpg = host.Call("uploadImage", "{data:'" + B64("image-small.jpg") + "'}")["result"];
         var stats = host.Call("imageCacheStats")["result"];

@@ -28,10 +28,7 @@ public class MaterialTests : IClassFixture<ServiceFixture>, IClassFixture<TestHo
 
     private HostSession StartWithTwoBoxes(out string a, out string b)
     {
-        var host = new HostSession(null, _service, caBundle: _files.CaBundleWith(_service),
-            preStart: h => h.WriteAgentUiUrlOverride(_service.AgentUrl));
-        PanelTests.OpenPanel(host);
-        Assert.True((bool)host.Call("login", $"{{account:'{ServiceFixture.Account}', password:'{ServiceFixture.Password}'}}")["result"]["success"]);
+        var host = HostSession.WithPanel(_service, caBundle: _files.CaBundleWith(_service));
         a = (string)host.Call("executeTool", "{source:'native', name:'rhino_create_box', args:{size:10}}")["result"]["objectIds"][0];
         b = (string)host.Call("executeTool", "{source:'native', name:'rhino_create_box', args:{size:4}}")["result"]["objectIds"][0];
         return host;

@@ -12,14 +12,6 @@ public class ScriptToolTests : IClassFixture<ServiceFixture>
 
     public ScriptToolTests(ServiceFixture service) => _service = service;
 
-    private HostSession SignedIn()
-    {
-        var host = new HostSession(null, _service, preStart: h => h.WriteAgentUiUrlOverride(_service.AgentUrl));
-        PanelTests.OpenPanel(host);
-        Assert.True((bool)host.Call("login", $"{{account:'{ServiceFixture.Account}', password:'{ServiceFixture.Password}'}}")["result"]["success"]);
-        return host;
-    }
-
     private static JObject Python(HostSession host, string script, object args = null) =>
         (JObject)host.Call("executeTool", JsonConvert.SerializeObject(new { source = "script", name = "rule", script, args = args ?? new { } }))["result"];
 
@@ -35,7 +27,7 @@ public class ScriptToolTests : IClassFixture<ServiceFixture>
     [Fact]
     public void PythonScriptCommitsStagedAddsOnNewLayersAndDirectWritesStayDirect()
     {
-        using var host = SignedIn();
+        using var host = HostSession.WithPanel(_service);
         var staged = Python(host,
             "import Rhino.Geometry as G\n" +
             "dtb.add(G.Sphere(G.Point3d(0, 0, 0), args['r']), 'A::B', 'ball', {'room': 'A1'})\n" +
@@ -67,7 +59,7 @@ public class ScriptToolTests : IClassFixture<ServiceFixture>
     [Fact]
     public void PythonScriptErrorsRollBackAndInvalidStagedGeometryIsRejectedInTheReport()
     {
-        using var host = SignedIn();
+        using var host = HostSession.WithPanel(_service);
         Assert.Equal("script_error", (string)Python(host, "def f(:\n    pass")["code"]);
         Assert.Equal("empty_script", (string)Python(host, "")["code"]);
 
@@ -102,7 +94,7 @@ public class ScriptToolTests : IClassFixture<ServiceFixture>
     [Fact]
     public void FailingScriptThatMovesAnExistingObjectLeavesItWhereItWas()
     {
-        using var host = SignedIn();
+        using var host = HostSession.WithPanel(_service);
         var line = Python(host, "import Rhino\n__ids__ = str(scriptcontext.doc.Objects.AddLine(Rhino.Geometry.Point3d(0, 0, 0), Rhino.Geometry.Point3d(3, 0, 0)))");
         string id = (string)Assert.Single(line["objectIds"]);
         var failed = Python(host,
@@ -119,7 +111,7 @@ public class ScriptToolTests : IClassFixture<ServiceFixture>
     [Fact]
     public void CSharpScriptPrintsAndAddsThroughTheStagedWriterAndCompileErrorsAreNamed()
     {
-        using var host = SignedIn();
+        using var host = HostSession.WithPanel(_service);
         var ran = CSharp(host,
             "using Rhino.Geometry;\n" +
             "var dtb = (RhinoAIRender.Agent.Staged.StagedWriter)AppDomain.CurrentDomain.GetData(\"DesignToolbox.dtb\");\n" +
