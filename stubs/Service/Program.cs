@@ -43,7 +43,7 @@ builder.WebHost.ConfigureKestrel(k =>
 var app = builder.Build();
 
 string storageEndpoint = null; // host[:port] given in tickets
-string objectBase = null;      // https://<bucket-qualified host>/
+string objectBase = null;      // https://<storage host>/ (its first label is the bucket)
 
 // One line per request on stderr (no query strings: they carry signatures).
 app.Use(async (ctx, next) =>
@@ -192,10 +192,8 @@ app.MapGet("/{**key}", (HttpContext ctx, string key) =>
 await app.StartAsync();
 var addr = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
 int port = new Uri(addr).Port;
-string self = HostPort(opt.ListenHost, port);
-storageEndpoint = self;
-string qualified = storageEndpoint.StartsWith(bucket + ".", StringComparison.OrdinalIgnoreCase) ? storageEndpoint : bucket + "." + storageEndpoint;
-objectBase = "https://" + qualified + "/";
+storageEndpoint = HostPort(opt.ListenHost, port);
+objectBase = "https://" + storageEndpoint + "/";
 Console.WriteLine("listening https://" + (opt.ListenIp.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? "[" + opt.ListenHost + "]" : opt.ListenHost) + ":" + port);
 await app.WaitForShutdownAsync();
 return 0;

@@ -65,8 +65,7 @@ public class ImageTests : IClassFixture<ServiceFixture>, IClassFixture<TestHostF
     [Fact]
     public void UploadImageStoresPngJpegAndDataUrlBytesAsSent()
     {
-        using var host = Start();
-        host.SignIn();
+        using var host = HostSession.WithPanel(_service);
         foreach (var (file, data) in new[]
                  {
                      ("image-small.png", B64("image-small.png")),
@@ -85,8 +84,7 @@ public class ImageTests : IClassFixture<ServiceFixture>, IClassFixture<TestHostF
     [Fact]
     public void UploadImageRefusesEmptyNonImageAndOversizeData()
     {
-        using var host = Start();
-        host.SignIn();
+        using var host = HostSession.WithPanel(_service);
         string Error(string data) => (string)host.Call("uploadImage", "{data:" + data + "}")["result"]["error"];
         Assert.Equal("no image data", Error("''"));
         Assert.Equal("empty image", Error("'data:image/png;base64,'"));
@@ -114,8 +112,7 @@ public class ImageTests : IClassFixture<ServiceFixture>, IClassFixture<TestHostF
     [Fact]
     public void PickImagesPreviewsPreparesUploadsAndCachesEachImage()
     {
-        using var host = Start();
-        host.SignIn();
+        using var host = HostSession.WithPanel(_service);
         int mark = host.Mark;
         var r = Pick(host, Path.Combine(Data, "image-large.png") + ";" + Path.Combine(Data, "image-small.jpg"))[0];
         Assert.True((bool)r["success"], r.ToString());
@@ -206,8 +203,7 @@ public class ImageTests : IClassFixture<ServiceFixture>, IClassFixture<TestHostF
     [Fact]
     public void ImageCacheStatsCountsAndClearRemoves()
     {
-        using var host = Start();
-        host.SignIn();
+        using var host = HostSession.WithPanel(_service);
         var png = host.Call("uploadImage", "{data:'" + B64("image-small.png") + "'}")["result"];
         var jpg = host.Call("uploadImage", "{data:'" + B64("image-small.jpg") + "'}")["result"];
         var stats = host.Call("imageCacheStats")["result"];
