@@ -63,6 +63,7 @@ public class CadTests : IClassFixture<ServiceFixture>
         Assert.Equal(new[] { "WALLS", "DOORS", "WINDOWS", "TEXT", "BOUNDARY" }, layers.Keys);
         Assert.Equal(36, (int)layers["WALLS"]["o"]);
         Assert.Equal(81000, (double)layers["WALLS"]["len"]);
+        Assert.Equal(new[] { 1.0, 0, 0 }, layers["WALLS"]["ang"].ToObject<double[]>());
         Assert.Equal(new[] { 3.0, 900, 1, 0 }, layers["DOORS"]["arc"].ToObject<double[]>());
         Assert.Equal(34000, (double)layers["BOUNDARY"]["len"]);
         Assert.Equal("WIN900", (string)d["blocks"][0]["n"]);

@@ -60,8 +60,10 @@ namespace RhinoAIRender.Agent.Cad
                 total += dl;
                 // Angles are folded into [0, PI), so both ends of that range are horizontal; 179.5
                 // degrees counts as ortho.
-                if (t <= AngleToleranceRad || t >= Math.PI - AngleToleranceRad) ortho += dl;
-                else if (Math.Abs(t - Math.PI / 2) <= AngleToleranceRad) diag90 += dl;
+                if (t <= AngleToleranceRad || t >= Math.PI - AngleToleranceRad
+                    || Math.Abs(t - Math.PI / 2) <= AngleToleranceRad) ortho += dl;
+                else if (Math.Abs(t - Math.PI / 4) <= AngleToleranceRad
+                    || Math.Abs(t - 3 * Math.PI / 4) <= AngleToleranceRad) diag90 += dl;
                 else other += dl;
             }
             // Reached when every segment was skipped, which also keeps the divisions below from
