@@ -677,7 +677,7 @@ namespace RhinoAIRender.Agent.Cad {
         static CadSolidSpec CloneSpec(CadSolidSpec s) {
             return new CadSolidSpec {
                 OuterX = s.OuterX, OuterY = s.OuterY, Holes = new List<double[][]>(s.Holes), Z0 = s.Z0, Height = s.Height,
-                Cap = s.Cap, Tag = s.Tag, FootprintArea = s.FootprintArea, Perimeter = s.Perimeter,
+                Cap = s.Cap, Tag = s.Tag, LayerLeaf = s.LayerLeaf, FootprintArea = s.FootprintArea, Perimeter = s.Perimeter,
                 MinX = s.MinX, MinY = s.MinY, MaxX = s.MaxX, MaxY = s.MaxY };
         }
 
