@@ -156,7 +156,7 @@ namespace RhinoAIRender.Agent
                     foreach (JToken item in arr)
                         foreach (string f in new[] { "instance_id", "target_id", "deleted_id", "id" })
                         {
-                            string id = (item != null ? item[f] : null)?.ToString();
+                            string id = (item is JObject io ? io[f] : null)?.ToString();
                             if (!string.IsNullOrEmpty(id)) ids.Add(id);
                         }
             if (res["aliases"] is JObject aliases)

@@ -127,7 +127,7 @@ public class McpLaneTests : IClassFixture<ServiceFixture>
         Assert.True(ToolResultAdapter.FromGhSuccess(JObject.Parse("{failure_count:1}")).ok);
 
         var ok = ToolResultAdapter.FromGhSuccess(JObject.Parse(
-            "{id:'a', object_ids:['b', ''], components:[{instance_id:'c'}, {target_id:'d'}], aliases:{x:'e'}, image:'zzz'}"));
+            "{id:'a', object_ids:['b', ''], components:[{instance_id:'c'}, {target_id:'d'}], positions:[[0, 0, 0]], aliases:{x:'e'}, image:'zzz'}"));
         Assert.Equal(new[] { "a", "b", "c", "d", "e" }, ok.objectIds);
         Assert.Contains("\"image\":\"[omitted]\"", ok.summary);
     }
