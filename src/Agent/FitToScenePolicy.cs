@@ -1,7 +1,7 @@
 namespace RhinoAIRender.Agent
 {
     /// <summary>
-    /// v4.4.3: pure decision logic for the fit_to_scene option (no Rhino types, so it
+    /// Pure decision logic for the fit_to_scene option (no Rhino types, so it
     /// is unit-testable without a Rhino SDK). The value arrives as a STRING at the
     /// protocol boundary: "false" means NEVER zoom, "true" means ALWAYS zoom, and
     /// anything else (or nothing) means auto.
@@ -37,7 +37,7 @@ namespace RhinoAIRender.Agent
             }
         }
 
-        /// <summary>v4.4.3: whether to report the empty_frame warning: only when the frame
+        /// <summary>Whether to report the empty_frame warning: only when the frame
         /// is empty and no zoom moved the camera for this capture.</summary>
         internal static bool ReportFrameEmpty(bool frameIsEmpty, bool didZoom)
         {

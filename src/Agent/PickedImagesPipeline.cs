@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace RhinoAIRender.Agent
 {
     /// <summary>
-    /// v4.3.3 -- pure pipeline that converts a list of picked paths into uploaded URLs, in order,
+    /// Pure pipeline that converts a list of picked paths into uploaded URLs, in order,
     /// with bounded fan-out. Every I/O and per-file step is an injected delegate so the whole
     /// thing is testable without Rhino, a UI thread, or the network. A per-file error never
     /// aborts the run; it is only counted in the outcome.
@@ -30,7 +30,7 @@ internal Func<byte[], string, UploadCommitResult> Upload { get; set; }
             = (b, ct) => AttachImageCodec.PrepareForUpload(b, ct, AttachImageCodec.RecompressForUpload);
         internal Action<string, byte[], string> CachePut { get; set; }
         internal Action<string> Log { get; set; }
-        /// <summary>v4.3.4: receives the picked count and each preview as it is made. Optional;
+        /// <summary>Receives the picked count and each preview as it is made. Optional;
         /// when null no previews are produced.</summary>
         internal AttachProgressReporter Progress { get; set; }
 
@@ -82,7 +82,7 @@ internal Func<byte[], string, UploadCommitResult> Upload { get; set; }
                 if (file.Status != PickedFileStatus.Ok)
                     return new ItemResult { Status = file.Status };
 
-                // v4.3.3: we already have the bytes -- downscale + recompress them in memory and
+                // We already have the bytes -- downscale + recompress them in memory and
                 // upload exactly those bytes. If Prepare fails or yields nothing, the original
                 // bytes are uploaded instead.
                 try

@@ -8,7 +8,7 @@ namespace RhinoAIRender.Agent
     /// Runs a function on Rhino's UI thread and returns its result. Used by any Rhino document
     /// read/write the agent does off the main thread.
     ///
-    /// v4.4.1: the call is BOUNDED. A task that has not STARTED within <c>WaitStartMs</c> is
+    /// The call is BOUNDED. A task that has not STARTED within <c>WaitStartMs</c> is
     /// abandoned (cancel-once via CAS, no double-run) and the caller gets a busy-main-thread
     /// <see cref="TimeoutException"/> instead of a silent hang; an already-running task still
     /// completes and its result (or exception) is returned.

@@ -112,7 +112,7 @@ namespace RhinoAIRender.Agent
         {
             try
             {
-                // G3: through SimulatedMaterial so per-instance overrides are resolved before the drift check.
+                // Through SimulatedMaterial so per-instance overrides are resolved before the drift check.
                 Material m = rmat.SimulatedMaterial(RenderTexture.TextureGeneration.Skip);
                 return m != null ? MaterialDrift.Extract(new RhinoMaterialReadback(m)) : null;
             }
@@ -122,7 +122,7 @@ namespace RhinoAIRender.Agent
             }
         }
 
-        // ----- M2: preflight on the main thread -----
+        // ----- Preflight on the main thread -----
 
         public HostPreflight Preflight(uint docSerial, MaterialApplyRequest r)
         {
@@ -215,7 +215,7 @@ namespace RhinoAIRender.Agent
             {
                 ObjectId = o.Id.ToString("D"),
                 Found = true,
-                // G1: the raw source is recorded before any change.
+                // The raw source is recorded before any change.
                 PreviousSource = MaterialApplyContract.AssignmentSourceName((int)a.MaterialSource)
             };
             if (a.MaterialSource == ObjectMaterialSource.MaterialFromObject)
@@ -244,7 +244,7 @@ namespace RhinoAIRender.Agent
             return f;
         }
 
-        // ----- M3: re-entry and the mutation, one undoable step -----
+        // ----- Re-entry and the mutation, one undoable step -----
 
         public HostApplyOutcome Apply(uint docSerial, MaterialApplyRequest r, IReadOnlyList<ProvisionedFile> files,
             HostPreflight pre)
@@ -303,7 +303,7 @@ namespace RhinoAIRender.Agent
             }
 
             // Everything is re-resolved against live state: the shell's fingerprint is one revision and
-            // the final re-check is another (G5, F2).
+            // the final re-check is another.
             if (MaterialDocRevision.Get(doc) != pre.Revision)
             {
                 Reject(outcome, "STALE_TARGET", "document changed while textures were downloading");
@@ -323,7 +323,7 @@ namespace RhinoAIRender.Agent
             }
 
             // A failed record is refused, not tolerated: unbalanced End calls would corrupt the host's undo
-            // stack for every other command. The undo snapshot is taken inside the record (review F-2).
+            // stack for every other command. The undo snapshot is taken inside the record.
             uint record = UndoGuard.BeginUndoRecordWithRecovery(doc, "AI: apply material", out string undoGuardDiag);
             if (!UndoGuard.CanMutate(record))
             {
@@ -404,7 +404,7 @@ namespace RhinoAIRender.Agent
 
                 // Embed the bound textures so the document is self-contained. A bitmap that cannot be
                 // embedded is an error: a plugin pointing at a file that may not exist later is the
-                // cross-plugin hazard (F4).
+                // cross-plugin hazard.
                 var bound = new HashSet<string>(outcome.BoundChannels, StringComparer.Ordinal);
                 if (!MaterialPersistence.EmbedTextures(new DocBitmapEmbedder(doc),
                         files.Where(f => bound.Contains(f.Spec.Role)).Select(f => f.Path), out int embedded))
@@ -427,8 +427,8 @@ namespace RhinoAIRender.Agent
                 // Always close what was opened, including the early "no target changed" return above;
                 // the rollback runs whenever this attempt changed anything.
                 bool balancedNow = UndoGuard.EndUndoRecordChecked(doc, record);
-                // The finally's own clean-close is the authoritative answer (Q4): the early return above
-                // must not hand the caller a `true` before this runs (the B-1 regression).
+                // The finally's own clean-close is the authoritative answer: the early return above
+                // must not hand the caller a `true` before this runs.
                 recordClosed = balancedNow;
                 // An uncommitted attempt still has to roll back: FindOrCreateMaterial may already
                 // have added a material and its reuse strings before any target failed.
@@ -483,7 +483,7 @@ namespace RhinoAIRender.Agent
         /// <summary>
         /// Library-style reuse with drift detection: reuse is an invariant keyed on the request AND the
         /// bound textures, and only valid while the document copy still matches what was made — an edited
-        /// library material is detectably drifted and a fresh copy is made instead (F4).
+        /// library material is detectably drifted and a fresh copy is made instead.
         /// </summary>
         private static Rhino.Render.RenderMaterial FindOrCreateMaterial(RhinoDoc doc, MaterialApplyRequest r,
             IReadOnlyList<ProvisionedFile> files, HostApplyOutcome outcome)

@@ -3,7 +3,7 @@ using Rhino.Geometry;
 namespace RhinoAIRender.Agent
 {
     /// <summary>
-    /// v4.3.9: pure "should we frame the scene this capture?" decision. Kept Rhino-state-free
+    /// Pure "should we frame the scene this capture?" decision. Kept Rhino-state-free
     /// on purpose: the caller extracts the inputs on the UI thread, and this answers without
     /// touching any Rhino state, so it is unit-testable.
     /// </summary>

@@ -23,12 +23,12 @@ namespace RhinoAIRender.Agent
         /// </summary>
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public string image_canonical_url { get; set; }
-        /// <summary>v4.3.9: true/false when a render tool auto-framed (or declined to frame)
+        /// <summary>True/false when a render tool auto-framed (or declined to frame)
         /// the scene before capture; null/absent on every non-render tool, so the agent can
         /// narrate, e.g. "framed to the scene".</summary>
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public bool? auto_framed { get; set; }
-        /// <summary>v4.4.1: the render captured a Rhino view that came out empty, so the image
+        /// <summary>The render captured a Rhino view that came out empty, so the image
         /// shows only the background. Lets the agent act on it (or say so); never used as a
         /// failure - the image still returns.</summary>
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
@@ -45,7 +45,7 @@ namespace RhinoAIRender.Agent
             return new ToolResult { ok = false, error = msg, code = code };
         }
 
-        /// <summary>v4.3.9: deep copy, so two holders of the same result cannot see each
+        /// <summary>Deep copy, so two holders of the same result cannot see each
         /// other's later mutations of the id list or the data payload.</summary>
         public ToolResult CloneSafe()
         {
@@ -69,7 +69,7 @@ namespace RhinoAIRender.Agent
     }
 
     /// <summary>
-    /// v4.3.4: maps a per-tool GH component result (the JSON a design_toolbox_* GH component
+    /// Maps a per-tool GH component result (the JSON a design_toolbox_* GH component
     /// returns) onto the ToolResult shape the tool-call router answers with. Kept pure (no
     /// GH/Rhino types) so it is testable on its own.
     /// </summary>

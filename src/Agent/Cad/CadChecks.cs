@@ -3,14 +3,14 @@ using System.Collections.Generic;
 
 namespace RhinoAIRender.Agent.Cad
 {
-    // Tier-2 post-resolve geometric metrics (Agent §22 items 18-21) — research- and
+    // Post-resolve geometric metrics — research- and
     // GH-authoring-facing figures, NOT scored, NOT gates. Pure (no Rhino, no shipped
     // artifact read-back): operate on the CadSolidSpec intent list + CadRegion list.
     // SECURITY/PERF: every N² scan is bounded (sample caps / work budgets) so a
     // pathological plan degrades to "not computed" (-1), never a hang.
     public static class CadChecks
     {
-        // The O(N²) connectivity sample cap (Agent §22.2 "first 50 open ends").
+        // The O(N²) connectivity sample cap ("first 50 open ends").
         public const int MaxOpenEndSamples = 50;
 
         // Exact path handles ≤ this many solids (the unit-tested 3-wall goldens stay exact);
@@ -60,7 +60,7 @@ namespace RhinoAIRender.Agent.Cad
             public bool Aborted;
         }
 
-        // SECURITY/PERF (Agent §12.15): every N² metric path shares one meter so a single
+        // SECURITY/PERF: every N² metric path shares one meter so a single
         // cap() call cannot be reset by calling a sibling loop. Reuse one instance across
         // the overlap scan, RingsOverlap family, and boundary-delta open-end sampling.
         internal sealed class WorkMeter
@@ -84,7 +84,7 @@ namespace RhinoAIRender.Agent.Cad
             }
         }
 
-        // Count unordered distinct plan pairs (P,Q of the §15 intent table). Two routes:
+        // Count unordered distinct plan pairs (P,Q). Two routes:
         //   - EXACT (≤ ExactOverlapCeiling solids): bbox cull then ring containment
         //     on BOTH solids' faces until budget; cancellation returns Exact=false/Aborted=true,
         //     an exhausted budget falls back to COARSE.
@@ -356,7 +356,7 @@ namespace RhinoAIRender.Agent.Cad
         }
 
         // Rough coverage: area of the solids' combined bbox over the area of the sources'
-        // combined bbox (multi-source Groups are unioned, Agent §12.13), clamped to [0, 1].
+        // combined bbox (multi-source Groups are unioned), clamped to [0, 1].
         // -1 when there is no source with bounds / no solid.
         public static double BBoxCoverage(IList<CadSolidSpec> solids, CadSegmentSet source)
         {
@@ -466,7 +466,7 @@ namespace RhinoAIRender.Agent.Cad
 
         // Post-resolve partition quality: polygons that survive build but are smaller than
         // minArea and thinner than the tolerance band (a sliver a GH user immediately sees).
-        // Count, not gate (Agent §12.8). Min-width threshold is the 4×tool-tolerance band
+        // Count, not gate. Min-width threshold is the 4×tool-tolerance band
         // in rect.short terms.
         public static int CountSlivers(IList<CadRegion> allRegions, double minArea, double tolerance)
         {

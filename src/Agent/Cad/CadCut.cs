@@ -3,14 +3,14 @@ using System.Collections.Generic;
 
 namespace RhinoAIRender.Agent.Cad
 {
-    // Door/window cut planning (Agent §19.2-1, pipeline step 3). PURE DATA: no Rhino,
+    // Door/window cut planning. PURE DATA: no Rhino,
     // no BooleanDifference here — cuts are ≤4-point quad footprints + optional sill/
     // head, and the boolean runs in the execute phase. SECURITY/PERF:
-    // host association is bounded by plan + work caps (Agent §12.13 budget rules);
+    // host association is bounded by plan + work caps;
     // refusal is explicit BudgetExceeded, never a silent empty.
     public sealed class CadCutOptions
     {
-        // Per-cut extra half-depth beyond half the opening thickness (§12.8).
+        // Per-cut extra half-depth beyond half the opening thickness.
         public double Epsilon = 2.0;
         // Default head relative to the host's base; a head above the solid height is
         // clipped to the solid's top. 2100 = a standard door head.
@@ -27,7 +27,7 @@ namespace RhinoAIRender.Agent.Cad
         public Dictionary<string, double[]> KindHeights = new Dictionary<string, double[]>(StringComparer.Ordinal);
         public int MaxCutsPerSolid = 120;          // refuse rather than grow or O(n²)-probe
         public long MaxWork = 20000000L;           // host-probe/containment budget
-        public Func<bool> Abort;                   // cancellation registry (§12.15)
+        public Func<bool> Abort;                   // cancellation registry
     }
 
     public sealed class CadCutResult
@@ -92,7 +92,7 @@ namespace RhinoAIRender.Agent.Cad
                 });
                 res.Planned++;
             }
-            // Expected removed volume per solid (§12.8 verify contract) from the same
+            // Expected removed volume per solid (verify contract) from the same
             // host-clipped boxes frozen for execution.
             foreach (var s in list)
                 if (s != null && s.Cuts.Count > 0)
@@ -102,7 +102,7 @@ namespace RhinoAIRender.Agent.Cad
 
         // Refusal discards ALL planned cuts: a partial verified artifact with
         // BudgetExceeded would let executable plan() emit incomplete cuts while
-        // Tier-1 CSG skip logic sees "no cuts" and still decorates the wall — a silent
+        // CSG skip logic sees "no cuts" and still decorates the wall — a silent
         // under-cut footprint. BudgetExceeded on the result is the only contract that matters.
         private static CadCutResult Refuse(CadCutResult res, string reason)
         {
@@ -174,7 +174,7 @@ namespace RhinoAIRender.Agent.Cad
             return best;
         }
 
-        // Centroid bbox compare (Agent §13.30): a plan-local translation moves the centroid
+        // Centroid bbox compare: a plan-local translation moves the centroid
         // but every pairwise delta stays bit-identical, so the tie chain must not hinge on
         // absolute coordinates. Rounded comparisons keep float-association jitter inert.
         private static bool Better(double overlap, double d, CadSolidSpec s,

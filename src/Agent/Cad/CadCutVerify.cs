@@ -47,7 +47,7 @@ namespace RhinoAIRender.Agent.Cad
             return v;
         }
 
-        // Expected removed volume of one solid's cuts (Agent §12.8). Cuts are grouped by
+        // Expected removed volume of one solid's cuts. Cuts are grouped by
         // line: direction angle folded into [0, π), offset along the line normal, and
         // thickness. Within a group the (along, z) rectangles are unioned so co-linear
         // overlapping openings are not double-counted, then scaled by the thickness.

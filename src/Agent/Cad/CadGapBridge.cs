@@ -95,14 +95,14 @@ public static class CadGapBridge
         }
         var openingId = 1;
 
-        // GATE 11 (evidence) state: one cut flag per evidence item.
+        // Evidence gate state: one cut flag per evidence item.
         var arcCount = opt.Evidence == null ? 0 : opt.Evidence.Arcs.Count;
         var boxCount = opt.Evidence == null ? 0 : opt.Evidence.Boxes.Count;
         // Arcs take indices 0 to arcCount-1 and boxes follow. This is the same item index carried
         // in win[3].
         var cutUsed = new bool[arcCount + boxCount];
-        // Hit-held gaps and reasons are retained across bands only while GATE
-        // 11 may still run; evidence off retains nothing.
+        // Hit-held gaps and reasons are retained across bands only while the
+        // evidence gate may still run; evidence off retains nothing.
         var evOn = opt.Evidence != null && !opt.Evidence.IsEmpty;
         var states = evOn ? new BandState[bands.Bands.Count] : null;
 
@@ -174,7 +174,7 @@ public static class CadGapBridge
                         var beforeWide = res.TooWideSkipped;
                         Accept(res, band, a, b, inter0, inter1, set, grid, tol, bandMember, opt, ref openingId);
                         if (res.BudgetExceeded) return res;
-                        // Provenance for gate 11: only pairs this main loop
+                        // Provenance for the evidence gate: only pairs this main loop
                         // REJECTED (no opening emitted) are retained, so an
                         // evidence span can later win one as a rescue.
                         if (rejected != null && res.Openings.Openings.Count == beforeOpenings)
@@ -215,7 +215,7 @@ public static class CadGapBridge
             // some of these gaps.
             if (evOn)
             {
-                // GATE 11 decides evidence spans across bands, so hold this
+                // The evidence gate decides evidence spans across bands, so hold this
                 // band's arrangement state and defer.
                 states![bi] = new BandState
                 {
@@ -304,7 +304,7 @@ public static class CadGapBridge
     }
 
     /// <summary>
-    /// GATE 11 over all bands at once, because an evidence item may reach a
+    /// The evidence gate over all bands at once, because an evidence item may reach a
     /// band other than the nearest one. For each item its ranked hosts are
     /// tried in order: an overlapping unpaired Low/High gap pair is bridged,
     /// else an unused rejected main-loop pair the span covers is re-tried,
@@ -1001,7 +1001,7 @@ public static class CadGapBridge
     }
 
     /// <summary>
-    /// Gates 5-10 on a proposed interior opening: a span wider than the build
+    /// The gates on a proposed interior opening: a span wider than the build
     /// limit (it would bridge straight over sibling structure), transverse
     /// geometry reaching both ends, or a transverse segment crossing its
     /// interior is reported and left as a stroke gap. A synthesized opening is

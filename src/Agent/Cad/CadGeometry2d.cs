@@ -62,10 +62,10 @@ public struct CadRingKey : System.IComparable<CadRingKey>
 }
 
 /// <summary>
-/// CAD 几何 SP-01 层的 2D 数值内核(纯数学,无 Rhino/GH 依赖)：
+/// CAD 几何层的 2D 数值内核(纯数学,无 Rhino/GH 依赖)：
 /// 符号面积 / 周长 / 形心(含多连通环合计) / 逐点 PIP(射线法) / 最小面积外接矩 /
 /// Douglas–Peucker 折线简化(可测试) / PointInPolygon(链接组件)。
-/// 全部为 xy 平面运算,z 由调用方平铺/保持(DD6=A)。SP-01 范围,纯函数。
+/// 全部为 xy 平面运算,z 由调用方平铺/保持。纯函数。
 /// </summary>
 public static class CadGeometry2d
 {
@@ -524,7 +524,7 @@ public static class CadGeometry2d
         return best;
     }
 
-    // ---- SP-01 便利单测 / 重复检测的环规范化 key(double 格 6 位 + 规范化) ----
+    // ---- 便利单测 / 重复检测的环规范化 key(double 格 6 位 + 规范化) ----
 
     /// <summary>规范化后的字符串 key。</summary>
     public static string RingKey(double[] x, double[] y)

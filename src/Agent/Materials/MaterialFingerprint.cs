@@ -1,6 +1,6 @@
 namespace RhinoAIRender.Agent.Materials;
 
-/// The rendering-relevant material state we read back, in agent-only types. Tiers 1-3 only: no user strings,
+/// The rendering-relevant material state we read back, in agent-only types. No user strings,
 /// notes, thumbnails or viewport colour.
 public sealed class TextureReadback
 {

@@ -9,7 +9,7 @@ namespace RhinoAIRender.Agent.Staged
     /// Per-object staged-write geometry judgement (Rhino-free, headlessly tested): finite bbox, no
     /// unit-scale cliff, and a boundary measure (solids' VOLUME / surfaces' AREA / a curve's length) that is
     /// finite and strictly positive. This is the guarantee that a degenerate thing a script tries to write
-    /// is rejected (field 8) instead of entering the document. The Rhino-side geometry facts + the unit
+    /// is rejected instead of entering the document. The Rhino-side geometry facts + the unit
     /// context come from <see cref="StagedDocWriter"/>; the decision rules live here so a headless test pins
     /// the exact boundary values those facts feed in.
     /// </summary>
@@ -34,7 +34,7 @@ namespace RhinoAIRender.Agent.Staged
         /// <summary>
         /// Judge one object's facts against the unit/scene context. Returns null when it is safe to commit,
         /// or a reason code (bad_bbox / degenerate / too_large_abs / too_large_rel /
-        /// too_far_rel / invalid / unsupported_type) for the field-8 <c>rejected[].reason</c>.
+        /// too_far_rel / invalid / unsupported_type) for <c>rejected[].reason</c>.
         /// </summary>
         public static string Judge(StagedGeometryFacts f, StagedValidationContext ctx)
         {
@@ -76,7 +76,7 @@ namespace RhinoAIRender.Agent.Staged
                 if (dist > MaxRelDistRatio * refDiag) return "too_far_rel";
             }
 
-            // Boundary measure must be positive (field-8 degenerate). Prefer the type's own measure; for a
+            // Boundary measure must be positive (else degenerate). Prefer the type's own measure; for a
             // type without one, accept a positive bbox diagonal — a zero-size extent is degenerate unless allowed.
             if (f.MeasureChecked)
             {

@@ -42,7 +42,7 @@ namespace RhinoAIRender.Agent.Staged
         public int Add(object geometry, string layer = null, string name = null, object attrs = null)
             => add(geometry, layer, name, attrs);
 
-        /// <summary>Delete an object the script readback-found in the LIVE document. Nonexistent id -> field 8.</summary>
+        /// <summary>Delete an object the script readback-found in the LIVE document. Nonexistent id -> rejected.</summary>
         public int delete(object id)
         {
             // A null id stages an intent with a null TargetId; the committer decides what that
@@ -55,7 +55,7 @@ namespace RhinoAIRender.Agent.Staged
 
         /// <summary>
         /// Replace the LIVE document's object <paramref name="id"/> with a same-type revision at the SAME
-        /// index. A missing target or a type mismatch is a deterministic field-8 rejection (no change).
+        /// index. A missing target or a type mismatch is a deterministic rejection (no change).
         /// </summary>
         public int replace(object id, object geometry)
         {
