@@ -3,8 +3,8 @@ namespace RhinoAIRender.Agent
     // Separated by design, for an invariant that otherwise stops holding.
     //
     // _closed and _generation are set while BeginInvoke lambdas are already queued on the UI thread.
-    // A bare null-check is not enough, because a lambda can pass the check a moment before OnClosed
-    // clears the control's binding. Every path that touches ColdSurfaceWeb must carry _generation:
+    // A bare null-check is not enough, because a lambda can pass the check a moment before Close
+    // clears the control's binding. Every path that touches the WebView must carry _generation:
     // a call without it can land on a panel that is being torn down, and that is exactly the crash
     // this guard exists to remove (Rhino 8 SIGSEGV in CFrameImpl::SetBrowser).
     internal sealed class PanelLifecycle

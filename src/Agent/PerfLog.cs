@@ -25,8 +25,8 @@ namespace RhinoAIRender.Agent
     // Rhino. Lines carry what ran and how long it took, never prompt/response bodies.
     //
     // HARD RULE: do not call this from the disposal teardown
-    // (ColdSurfaceLifecycle.DetachRuntimeHandler / EmitClosedStateAndDetach). Those run while
-    // _cs.Browser is being nulled, and reaching into the engine there is exactly the Rhino 8.21
+    // (AgentWebPanel.Shutdown / Dispose). Those run while
+    // the WebView is being torn down, and reaching into the engine there is exactly the Rhino 8.21
     // CPanelManager::PanelDestroyed SIGSEGV this guard exists to remove.
     // Instrument project-side lifecycle handlers only, never the disposal path.
     internal static class PerfLog
