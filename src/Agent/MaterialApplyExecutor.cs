@@ -110,7 +110,7 @@ namespace RhinoAIRender.Agent
             // The size is read from the file header before decoding, with at most 2048 per side
             // and 4,194,304 pixels (2048×2048), so an oversized image is never loaded into a
             // Bitmap.
-            if (!ImageHeaderProbe.TryReadSize(System.IO.File.ReadAllBytes(srcPath), out iw, out ih, out fmt) || iw > 2048 || ih > 2048 || (long)iw * (long)ih > 4194304)
+            if (!ImageHeaderProbe.TryReadSize(System.IO.File.ReadAllBytes(srcPath), out iw, out ih, out fmt) || iw > 2048 || ih > 2048 || (long)iw * ih > RhinoAIRender.Agent.Materials.MaterialApplyContract.MaxPixelsPerImage)
             {
                 throw new InvalidOperationException("image size is not allowed for decoding");
             }

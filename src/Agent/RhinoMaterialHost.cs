@@ -355,7 +355,7 @@ namespace RhinoAIRender.Agent
                     // Only planar and box mappings use the sizes. Surface mapping ignores them,
                     // and existing_uv builds no mapping at all.
                     mapping["scale_applied"] = r.MappingMode == "planar" || r.MappingMode == "box";
-                    if (r.ScaleDefaulted) mapping["scale_defaulted_mm"] = 1000.0;
+                    if (r.ScaleDefaulted) mapping["scale_defaulted_mm"] = MaterialApplyContract.DefaultScaleMm;
                 }
 
                 foreach (HostTargetFact t in pre.Targets)

@@ -92,7 +92,7 @@ namespace RhinoAIRender.Agent.Cad
         /// <summary>
         /// The default allowed deviation of the cut volume from ExpectedCutVolume.
         /// </summary>
-        public double CutVolumeTolerance = 0.01;
+        public double CutVolumeTolerance = CadCutVerify.DefaultVolumeTolerance;
 
         CadRingKey _outerKey;
         List<CadRingKey> _holeKeys;

@@ -123,7 +123,7 @@ namespace RhinoAIRender.Agent.Cad
                 // dropped keys, and the report is marked truncated.
                 if (sb > MaxStageBytes) { so = SkeletonStage(st); sb = Size(so); truncated = run.Stages.Count - stagesArr.Count; }
                 // Stages as a group get at most 24 KiB, half the data budget.
-                if (stageBytes + sb > 24 * 1024) { truncated = run.Stages.Count - stagesArr.Count; break; }
+                if (stageBytes + sb > MaxDataBytes / 2) { truncated = run.Stages.Count - stagesArr.Count; break; }
                 stageBytes += sb;
                 stagesArr.Add(so);
             }

@@ -54,10 +54,10 @@ namespace RhinoAIRender.Agent.Cad
         /// Checked by the builder to stop early; the executor does not set it.
         /// </summary>
         public Func<bool> Abort;
-        public int BudgetBytes = 12288;
+        public int BudgetBytes = CadDigestBuilder.DefaultBudgetBytes;
         public int DeadlineMs = 30000;
-        public long PairChecks = 8000000L;
-        public long PairIndexWork = 8000000L;
+        public long PairChecks = CadDigestBuilder.DefaultPairChecks;
+        public long PairIndexWork = CadDigestBuilder.DefaultPairIndexWork;
     }
 
     public sealed class CadDigestSource

@@ -25,7 +25,7 @@ namespace RhinoAIRender.Agent.Cad
             /// <summary>
             /// These defaults are overwritten in Build from the options.
             /// </summary>
-            public long Checks = 8000000L, IndexWork = 8000000L;
+            public long Checks = DefaultPairChecks, IndexWork = DefaultPairIndexWork;
             public Func<bool> Abort;
             /// <summary>
             /// Zero is passed once a budget is spent. The field itself never goes negative, because
@@ -160,7 +160,7 @@ namespace RhinoAIRender.Agent.Cad
 
             // Rank candidate frame rectangles.
             d.Frame = (ok
-                ? CadLayerShape.FrameCandidates(e.Curves, lox, loy, hix, hiy, 0.4, 0.8, 20000000L, over)
+                ? CadLayerShape.FrameCandidates(e.Curves, lox, loy, hix, hiy, 0.4, 0.8, CadLayerShape.DefaultFrameWork, over)
                 : null);
             // StripPrefix runs before ClipName so the distinguishing tail is what gets cut.
             if (d.Frame != null)
@@ -172,7 +172,7 @@ namespace RhinoAIRender.Agent.Cad
             // (mm = 1000), the swing window becomes 0.4–1.5.
             double mm = (!unknown && d.Units.Candidates.Count > 0 && d.Units.Candidates[0].mm > 0)
                 ? d.Units.Candidates[0].mm : 1.0;
-            double swingMinR = 400.0 / mm, swingMaxR = 1500.0 / mm; // 400–1500 mm leaf width shape signature
+            double swingMinR = CadLayerShape.SwingMinRadius / mm, swingMaxR = CadLayerShape.SwingMaxRadius / mm; // 400–1500 mm leaf width shape signature
 
             Dictionary<string, LayerAcc> map = new Dictionary<string, LayerAcc>(StringComparer.Ordinal);
             int work = 0; // tick counter for periodic deadline checks
@@ -757,7 +757,7 @@ namespace RhinoAIRender.Agent.Cad
                 if (!tiers.Contains(HeightKey(t.Height))) continue;
                 // Titles must be 2 to 40 characters long. That 40 matches the Clip length, so a
                 // stored title is never clipped.
-                if (t.Text.Length < 2 || t.Text.Length > 40) continue;
+                if (t.Text.Length < 2 || t.Text.Length > MaxSampleChars) continue;
                 if (!HasWordChar(t.Text)) continue; // numbers / "1:100" are not titles
                 if (!seen.Add(t.Text)) continue;  // dedupe on the bucketed text: two markup forms of one title are one title
                 candidates.Add(new CadDigestViewCandidate
@@ -1033,7 +1033,7 @@ namespace RhinoAIRender.Agent.Cad
 
         private static string Clip(string s)
         {
-            return ClipTo(s, 40);
+            return ClipTo(s, MaxSampleChars);
         }
 
         public static string ClipName(string s)
@@ -1260,7 +1260,7 @@ namespace RhinoAIRender.Agent.Cad
                 TextCount++;
                 // Only the first three non-blank texts are kept as samples, matching
                 // MaxLayerTextSamples.
-                if (Texts.Count < 3)
+                if (Texts.Count < MaxLayerTextSamples)
                 {
                     string clean = CadTextNormalizer.Normalize(t.Text ?? "").Trim();
                     if (clean.Length > 0) Texts.Add(Clip(clean));
@@ -1312,7 +1312,7 @@ namespace RhinoAIRender.Agent.Cad
                     int c = b.Value.CompareTo(a.Value);
                     return c != 0 ? c : string.CompareOrdinal(a.Key, b.Key);
                 });
-                int cap = Math.Min(3, bl.Count);
+                int cap = Math.Min(MaxLayerBlockNames, bl.Count);
                 for (int i = 0; i < cap; i++) topBlocks.Add(ClipName(bl[i].Key));
 
                 // The shared budget is charged after each layer, so earlier (larger) layers can

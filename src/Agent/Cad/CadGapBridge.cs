@@ -160,7 +160,7 @@ public static class CadGapBridge
                     var maxOff = Math.Max(Math.Abs(a.S0 - b.S0), Math.Abs(a.S1 - b.S1));
                     // The sample lists are capped at 2000 entries so their memory stays bounded
                     // however many gaps are seen.
-                    if (res.EndOffsetSamples.Count < 2000) res.EndOffsetSamples.Add(maxOff);
+                    if (res.EndOffsetSamples.Count < CadGapBridgeResult.MaxSamples) res.EndOffsetSamples.Add(maxOff);
                     var withinEnds = maxOff <= maxEnd;
 
                     if (isJun && withinEnds)
@@ -244,14 +244,14 @@ public static class CadGapBridge
                     if (!lowPaired[k])
                     {
                         res.UnpairedGaps++;
-                        if (res.UnpairedWidthSamples.Count < 2000) res.UnpairedWidthSamples.Add(lowGaps[k].Width);
+                        if (res.UnpairedWidthSamples.Count < CadGapBridgeResult.MaxSamples) res.UnpairedWidthSamples.Add(lowGaps[k].Width);
                         NoteEnd(res, band, (lowGaps[k].S0 + lowGaps[k].S1) / 2, opt);
                     }
                 for (int k = 0; k < highPaired.Length; k++)
                     if (!highPaired[k])
                     {
                         res.UnpairedGaps++;
-                        if (res.UnpairedWidthSamples.Count < 2000) res.UnpairedWidthSamples.Add(highGaps[k].Width);
+                        if (res.UnpairedWidthSamples.Count < CadGapBridgeResult.MaxSamples) res.UnpairedWidthSamples.Add(highGaps[k].Width);
                         NoteEnd(res, band, (highGaps[k].S0 + highGaps[k].S1) / 2, opt);
                     }
                 if (grid.QueryStopped)
@@ -282,14 +282,14 @@ public static class CadGapBridge
                     if (!st.LowPaired[k])
                     {
                         res.UnpairedGaps++;
-                        if (res.UnpairedWidthSamples.Count < 2000) res.UnpairedWidthSamples.Add(st.LowGaps[k].Width);
+                        if (res.UnpairedWidthSamples.Count < CadGapBridgeResult.MaxSamples) res.UnpairedWidthSamples.Add(st.LowGaps[k].Width);
                         NoteEnd(res, band, (st.LowGaps[k].S0 + st.LowGaps[k].S1) / 2, opt);
                     }
                 for (int k = 0; k < st.HighPaired.Length; k++)
                     if (!st.HighPaired[k])
                     {
                         res.UnpairedGaps++;
-                        if (res.UnpairedWidthSamples.Count < 2000) res.UnpairedWidthSamples.Add(st.HighGaps[k].Width);
+                        if (res.UnpairedWidthSamples.Count < CadGapBridgeResult.MaxSamples) res.UnpairedWidthSamples.Add(st.HighGaps[k].Width);
                         NoteEnd(res, band, (st.HighGaps[k].S0 + st.HighGaps[k].S1) / 2, opt);
                     }
             }
@@ -850,7 +850,7 @@ public static class CadGapBridge
         // The hole width is divided by thickness, with the divisor floored so a zero thickness
         // does not divide by zero.
         var ratio = (bestHi - bestLo) / Math.Max(band.Thickness, 1e-9);
-        if (res.CoverGapRatioSamples.Count < 2000) res.CoverGapRatioSamples.Add(ratio);
+        if (res.CoverGapRatioSamples.Count < CadGapBridgeResult.MaxSamples) res.CoverGapRatioSamples.Add(ratio);
         res.CoverGapRatioHist[RatioBucket(ratio)]++;
         res.CoverBreakBothSides++;
         // How much the gap and the evidence span coincide (>=0.7 means the

@@ -222,13 +222,13 @@ namespace RhinoAIRender.Agent.Cad {
             CadArtifact src; if (!Input(ws, op, 0, CadArtifactKind.Segments, out src, ref code, ref error)) return;
             var bo = new CadBandsOptions {
                 AngleToleranceDeg = op.Num("angle_tolerance_deg", 3),
-                MinThickness = op.Num("min_thickness", opt.Mm(60)),
+                MinThickness = op.Num("min_thickness", opt.Mm(CadPlanValidator.MmDefaults.BandMinThickness)),
                 // Defaulting max_thickness to the larger of the library default and the plan's wall_max_thickness keeps the
                 // band stage consistent with the plan; an explicit max_thickness from the plan still wins.
-                MaxThickness = op.Num("max_thickness", Math.Max(opt.Mm(600), plan.Default("wall_max_thickness", 0))),
+                MaxThickness = op.Num("max_thickness", Math.Max(opt.Mm(CadPlanValidator.MmDefaults.BandMaxThickness), plan.Default("wall_max_thickness", 0))),
                 MinOverlap = op.NumOrNull("min_overlap") ?? -1,
-                MinOverlapAbsolute = opt.Mm(200),
-                MaxRunGap = op.Num("max_run_gap", 1.5 * plan.Default("max_opening_width", opt.Mm(3600))),
+                MinOverlapAbsolute = opt.Mm(CadPlanValidator.MmDefaults.BandMinOverlapAbsolute),
+                MaxRunGap = op.Num("max_run_gap", 1.5 * plan.Default("max_opening_width", opt.Mm(CadPlanValidator.MmDefaults.MaxOpeningWidth))),
                 Abort = opt.Abort
             };
             var res = CadBands.Build(src.Segments, bo);
@@ -258,7 +258,7 @@ namespace RhinoAIRender.Agent.Cad {
             var go = new CadGapBridgeOptions {
                 // Plan-stated max_opening_width wins over the inherited default so gap_bridge and later wall_from_bands use
                 // the same ceiling when the plan specifies it.
-                MaxOpeningWidth = op.Num("max_opening_width", plan.Default("max_opening_width", opt.Mm(3600))),
+                MaxOpeningWidth = op.Num("max_opening_width", plan.Default("max_opening_width", opt.Mm(CadPlanValidator.MmDefaults.MaxOpeningWidth))),
                 MinIntervalOverlap = op.Num("min_interval_overlap", 0.7),
                 MaxEndOffset = op.NumOrNull("max_end_offset") ?? -1,
                 MinEndOffset = opt.Mm(200),
@@ -459,7 +459,7 @@ namespace RhinoAIRender.Agent.Cad {
             foreach (var src in sol.Solids.Solids) cpInput.Solids.Add(CloneSpec(src));
             var cr = CadCutPlanner.Run(cpInput, oinSrc.Openings, cp);
             if (cr.BudgetExceeded) { code = "cad_too_large"; error = "op \"" + op.Id + "\": planning the openings ran out of budget (limit: " + cr.BudgetReason + "); build one view at a time with clip_bbox"; return; }
-            double volTol = op.Num("volume_tolerance", 0.01);
+            double volTol = op.Num("volume_tolerance", CadCutVerify.DefaultVolumeTolerance);
             // The tolerance is stamped on every output solid, including ones the planner gave no
             // cut.
             foreach (var spec in cpInput.Solids) spec.CutVolumeTolerance = volTol;
@@ -509,7 +509,7 @@ namespace RhinoAIRender.Agent.Cad {
                 // The size check runs before the add, so the copied list never holds more than
                 // 200000 records; a larger selection fails the op instead of being silently
                 // truncated.
-                if (regionTxts.Count >= 200000) { code = "cad_too_large"; error = "op \"" + op.Id + "\": those layers hold more than 200000 text objects; use clip_bbox to work on one view at a time, or select fewer layers"; return; }
+                if (regionTxts.Count >= CadRegionLabeller.MaxTexts) { code = "cad_too_large"; error = "op \"" + op.Id + "\": those layers hold more than 200000 text objects; use clip_bbox to work on one view at a time, or select fewer layers"; return; }
                 regionTxts.Add(new CadRegionText { Text = t.Text, Height = t.Height, Layer = t.Layer, X = t.X - ws.OriginX, Y = t.Y - ws.OriginY });
             }
             var lo = new CadLabelOptions { NamePattern = op.Str("name_pattern"), MeasurePattern = op.Str("measure_pattern"),
@@ -624,7 +624,7 @@ namespace RhinoAIRender.Agent.Cad {
             // Layers may be null here and are handed to evidence collection unchanged.
             var layers = resolveLayers != null ? resolveLayers(op) : null;
             var eo = new CadEvidenceOptions {
-                Layers = layers, MinRadius = op.Num("min_radius", opt.Mm(400)), MaxRadius = op.Num("max_radius", opt.Mm(1500)),
+                Layers = layers, MinRadius = op.Num("min_radius", opt.Mm(CadLayerShape.SwingMinRadius)), MaxRadius = op.Num("max_radius", opt.Mm(CadLayerShape.SwingMaxRadius)),
                 IncludeBlocks = op.Bool("include_blocks", false), OriginX = ws.OriginX, OriginY = ws.OriginY,
                 Abort = opt.Abort };
             var ev = CadEvidence.Collect(curves, opt.Blocks, eo);
@@ -745,7 +745,7 @@ namespace RhinoAIRender.Agent.Cad {
                             foreach (var ep in art.Regions.Solved.OpenEndpoints) {
                                 // At most 50 open-end samples are kept across all region inputs,
                                 // while OpenEndsTotal still counts every one.
-                                if (cr.OpenEndSamples.Count >= 50) break;
+                                if (cr.OpenEndSamples.Count >= CadChecks.MaxOpenEndSamples) break;
                                 cr.OpenEndSamples.Add(new[] { Math.Round(ep[0] + ws.OriginX, 1), Math.Round(ep[1] + ws.OriginY, 1) });
                             }
                         }
@@ -777,7 +777,7 @@ namespace RhinoAIRender.Agent.Cad {
             // The overlap count is bounded by the work limits passed here (20,000,000 and 20,000).
             // When a limit is hit, the count is marked capped and not exact instead of failing the
             // op.
-            var overlaps = CadChecks.CountOverlapsDetailed(solids, 20_000_000L, opt.Abort, 20_000_000L, 20_000);
+            var overlaps = CadChecks.CountOverlapsDetailed(solids, CadChecks.DefaultOverlapWork, opt.Abort, CadChecks.DefaultCoarseWork, CadChecks.MaxOverlapPairs);
             // Only a cancellation fails the check. A capped count still produces a result.
             if (overlaps.Aborted) { code = "cad_too_large"; error = "op \"" + op.Id + "\": the overlap check was cancelled before it could finish; no overlap count is reported"; return; }
             cr.SolidOverlaps = overlaps.Count; cr.OverlapsExact = overlaps.Exact; cr.OverlapsCapped = overlaps.Capped;
@@ -887,7 +887,7 @@ namespace RhinoAIRender.Agent.Cad {
         }
 
         static CadRegionFilterOptions ReadFilter(CadPlanOp op, CadPlan plan, CadInterpreterOptions opt) {
-            var f = new CadRegionFilterOptions { WallMaxThickness = plan.Default("wall_max_thickness", opt.Mm(400)) };
+            var f = new CadRegionFilterOptions { WallMaxThickness = plan.Default("wall_max_thickness", opt.Mm(CadPlanValidator.MmDefaults.WallMaxThickness)) };
             var fo = op.Args["filter"] as JObject;
             if (fo == null) return f;
             // Shape names are lower-cased, so the filter compares them without regard to case.

@@ -208,7 +208,7 @@ namespace RhinoAIRender.Agent.Cad
             var extrudeParams = new[]
             {
                 new CadParamSpec("height", CadParamType.Number, true, 0.0, MaxHeight),
-                new CadParamSpec("z0",     CadParamType.Number, false, -1e9, MaxAbsCoord),
+                new CadParamSpec("z0",     CadParamType.Number, false, -MaxAbsCoord, MaxAbsCoord),
                 new CadParamSpec("cap",    CadParamType.Bool),
             };
             c[OpExtrude] = new CadOpSpec
@@ -228,7 +228,7 @@ namespace RhinoAIRender.Agent.Cad
                 Params = new[]
                 {
                     new CadParamSpec("thickness", CadParamType.Number, true, 0.0, MaxHeight),
-                    new CadParamSpec("base_z",    CadParamType.Number, false, -1e9, MaxAbsCoord),
+                    new CadParamSpec("base_z",    CadParamType.Number, false, -MaxAbsCoord, MaxAbsCoord),
                     new CadParamSpec("max_slabs", CadParamType.Number, false, 1, 500),
                 }
             };
@@ -295,7 +295,7 @@ namespace RhinoAIRender.Agent.Cad
                 Params = new[]
                 {
                     new CadParamSpec("height",        CadParamType.Number, true, 0.0, MaxHeight),
-                    new CadParamSpec("base_z",        CadParamType.Number, false, -1e9, MaxAbsCoord),
+                    new CadParamSpec("base_z",        CadParamType.Number, false, -MaxAbsCoord, MaxAbsCoord),
                     new CadParamSpec("class_heights", CadParamType.Object),
                     new CadParamSpec("sill",          CadParamType.Number, false, 0.0, MaxHeight),
                     new CadParamSpec("head",          CadParamType.Number, false, 0.0, MaxHeight),
@@ -351,7 +351,7 @@ namespace RhinoAIRender.Agent.Cad
                     new CadParamSpec("classes", CadParamType.ObjectArray, required: true),
                     new CadParamSpec("mode", CadParamType.String),
                     new CadParamSpec("height", CadParamType.Number, false, 0.0, MaxHeight),
-                    new CadParamSpec("base_z", CadParamType.Number, false, -1e9, MaxAbsCoord),
+                    new CadParamSpec("base_z", CadParamType.Number, false, -MaxAbsCoord, MaxAbsCoord),
                     new CadParamSpec("max_instances", CadParamType.Number, false, 1, 1000000),
                 }
             };
@@ -415,7 +415,7 @@ namespace RhinoAIRender.Agent.Cad
                 double us;
                 // TryNum rejects NaN and infinity, and zero or negative scales are rejected
                 // explicitly, so UnitScaleMm is always in (0, 1000000].
-                if (!TryNum(args["unit_scale"], out us) || us <= 0 || us > 1000000)
+                if (!TryNum(args["unit_scale"], out us) || us <= 0 || us > CadToolArgs.MaxUnitScaleMm)
                     errs.Add("plan: unit_scale must be a number > 0 and <= 1000000");
                 else p.UnitScaleMm = us;
             }
@@ -916,7 +916,7 @@ namespace RhinoAIRender.Agent.Cad
                 // because the effective height must be positive.
                 if (double.IsNaN(effectiveHeight) || effectiveHeight <= 0)
                     errs.Add(at + "height must be given here or as the op-level height, and must be greater than 0");
-                StrictNum(cls, "base_z", at, -1e9, MaxAbsCoord, errs);
+                StrictNum(cls, "base_z", at, -MaxAbsCoord, MaxAbsCoord, errs);
                 ValidateMode(cls, at, errs);
 
                 ValidateStringArray(cls, "patterns", at, errs, plain: true);
@@ -1200,8 +1200,8 @@ namespace RhinoAIRender.Agent.Cad
                 double m;
                 // A fractional max_regions such as 2.5 passes, because only the range is checked
                 // here.
-                if (!TryNum(f["max_regions"], out m) || m < 1 || m > 5000)
-                    errs.Add(where + "filter.max_regions must be between 1 and " + 5000);
+                if (!TryNum(f["max_regions"], out m) || m < 1 || m > CadToolArgs.MaxRegionsCeiling)
+                    errs.Add(where + "filter.max_regions must be between 1 and " + CadToolArgs.MaxRegionsCeiling);
             }
             double lo, hi;
             // The cross-check runs only when both are valid numbers, so a bad type is reported

@@ -351,7 +351,7 @@ public sealed class MaterialFileProvisioner
             return (0, 0, "VARIANT_UNAVAILABLE",
                 "image " + width + "x" + height + " exceeds the " + r.Profile + " edge limit " + maxEdge);
         // 4194304 pixels is 2048x2048; the per-image cap applies whatever the profile edge limit.
-        if ((long)width * height > 4194304L)
+        if ((long)width * height > MaterialApplyContract.MaxPixelsPerImage)
             return (0, 0, "VARIANT_UNAVAILABLE", "image exceeds the per-image pixel limit");
         // Declared sizes are optional; each one present must match the header exactly.
         if (f.Width.HasValue && f.Width.Value != width

@@ -302,7 +302,7 @@ namespace RhinoAIRender.Agent.Staged {
             res.RejectedCount = session.OverCap;
             // Calls beyond the staging cap get reject rows too, within the same MaxRejectRows
             // limit.
-            for (int k = 5000; k < session.Calls && res.Rejected.Count < MaxRejectRows; k++)
+            for (int k = StagedWriteSession.MaxIntents; k < session.Calls && res.Rejected.Count < MaxRejectRows; k++)
                 res.Rejected.Add(new StagedReject { Index = k, Reason = "over_cap" });
 
             var accepted = new List<Accepted>(session.Intents.Count);

@@ -40,7 +40,8 @@ namespace RhinoAIRender.Agent.Staged
 
             var clock = System.Diagnostics.Stopwatch.StartNew();
             StagedWriteOutcome outcome = StagedWriteCommitter.Run(
-                dtb.Session, writer, ctx, 15000, 5000, 3000, () => clock.ElapsedMilliseconds, null);
+                dtb.Session, writer, ctx, StagedWriteCommitter.DefaultValidateBudgetMs, StagedWriteCommitter.DefaultCommitBudgetMs,
+                StagedWriteCommitter.DefaultReadbackBudgetMs, () => clock.ElapsedMilliseconds, null);
 
             var report = StagedWriteReport.Build(outcome, dc);
 
