@@ -10,32 +10,32 @@ internal static class ToolbarInstaller
         try
         {
             // A missing toolbar path or file is not treated as an error, so true is returned.
-            string anchor = ToolbarPaths.ResolveToolbarPath(assemblyLocation);
-            if (anchor == null) return true;
-            if (!System.IO.File.Exists(anchor)) return true;
+            string toolbarPath = ToolbarPaths.ResolveToolbarPath(assemblyLocation);
+            if (toolbarPath == null) return true;
+            if (!System.IO.File.Exists(toolbarPath)) return true;
 
-            var dockLib = Rhino.RhinoApp.ToolbarFiles;
-            if (dockLib == null) return false;
+            var toolbarFiles = Rhino.RhinoApp.ToolbarFiles;
+            if (toolbarFiles == null) return false;
 
-            Rhino.UI.ToolbarFile dock = null;
+            Rhino.UI.ToolbarFile toolbarFile = null;
             // Reuses an already-open toolbar file at the same path instead of opening it twice;
             // entries whose Path throws or is blank are skipped.
-            foreach (var file in dockLib)
+            foreach (var file in toolbarFiles)
             {
                 string knownPath = null;
                 try { knownPath = file?.Path; } catch { continue; }
                 if (string.IsNullOrWhiteSpace(knownPath)) continue;
-                if (ToolbarPaths.SamePath(knownPath, anchor))
+                if (ToolbarPaths.SamePath(knownPath, toolbarPath))
                 {
-                    dock = file;
+                    toolbarFile = file;
                     break;
                 }
             }
 
-            if (dock == null)
+            if (toolbarFile == null)
             {
-                dock = dockLib.Open(anchor);
-                if (dock == null)
+                toolbarFile = toolbarFiles.Open(toolbarPath);
+                if (toolbarFile == null)
                 {
                     return false;
                 }
@@ -53,10 +53,10 @@ internal static class ToolbarInstaller
             bool anyVisible = false;
             try
             {
-                int groupCount = dock.GroupCount;
+                int groupCount = toolbarFile.GroupCount;
                 for (int i = 0; i < groupCount; i++)
                 {
-                    var group = dock.GetGroup(i);
+                    var group = toolbarFile.GetGroup(i);
                     if (group == null) continue;
                     if (!group.Visible)
                     {

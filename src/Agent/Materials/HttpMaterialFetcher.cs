@@ -101,11 +101,10 @@ namespace RhinoAIRender.Agent.Materials
             if (!MaterialApplyContract.IsAllowedFileUrl(uri?.OriginalString, out Uri parsed))
                 return FetchStatus.Failed; // defensive
 
-            HttpClient client = Public;
             try
             {
                 using (var req = new HttpRequestMessage(HttpMethod.Get, parsed))
-                using (HttpResponseMessage resp = await client.SendAsync(
+                using (HttpResponseMessage resp = await Public.SendAsync(
                            req, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false))
                 {
                     if (!resp.IsSuccessStatusCode)

@@ -346,7 +346,7 @@ namespace RhinoAIRender.Agent.Materials
                 return new ToolResult
                 {
                     ok = true,
-                    objectIds = ((IEnumerable<JToken>)affectedTargets).Select(x => x.Value<string>()).ToList(),
+                    objectIds = affectedTargets.Select(x => x.Value<string>()).ToList(),
                     summary = "Applied material " + r.MaterialId + "@" + r.MaterialVersion + " (" + r.Profile + ") to " + affected.ToString() + " object(s); one undo step.",
                     data = data,
                 };

@@ -309,9 +309,9 @@ namespace RhinoAIRender.Agent.Materials
                 return Bad(o, "targets: expected object {object_ids, layer}, got " + targetsTok.Type.ToString().ToLowerInvariant());
             // The type check looks at the top-level include_sublayers first and looks at the
             // nested one only when the top-level key is absent.
-            var isBeng = a["include_sublayers"] ?? (targetsTok as JObject)?["include_sublayers"];
-            if (isBeng != null && isBeng.Type != JTokenType.Null
-                && isBeng.Type != JTokenType.Boolean) return Bad(o, PathOf(isBeng) + ": expected boolean");
+            var includeSublayersTok = a["include_sublayers"] ?? (targetsTok as JObject)?["include_sublayers"];
+            if (includeSublayersTok != null && includeSublayersTok.Type != JTokenType.Null
+                && includeSublayersTok.Type != JTokenType.Boolean) return Bad(o, PathOf(includeSublayersTok) + ": expected boolean");
             // The top-level boolean is only the starting value; a nested boolean assigned below
             // replaces it.
             bool? includeSublayers = a["include_sublayers"]?.Type == JTokenType.Boolean
@@ -559,8 +559,8 @@ namespace RhinoAIRender.Agent.Materials
             spec.Opacity = op;
             if ((err = ReadRange(po, "ior", 1.0, 3.0, out var ior)) != null) return err;
             spec.Ior = ior;
-            if ((err = ReadRange(po, "opacity_roughness", 0.0, 1.0, out var oroj)) != null) return err;
-            spec.OpacityRoughness = oroj;
+            if ((err = ReadRange(po, "opacity_roughness", 0.0, 1.0, out var opacityRoughness)) != null) return err;
+            spec.OpacityRoughness = opacityRoughness;
             // optional slots: null JSON = absent. clearcoat 0..1, emission 0..10 per channel.
             if (po["clearcoat"] != null && po["clearcoat"].Type != JTokenType.Null)
             {
@@ -899,9 +899,9 @@ namespace RhinoAIRender.Agent.Materials
                     int p = y * stride + x * 4;
                     // Without alpha the integer mean of B, G and R decides, e.g. (200+100+90)/3 =
                     // 130, which is kept. Exactly 128 is kept.
-                    bool cold = (hasAlpha ? px[p + 3] : (px[p] + px[p + 1] + px[p + 2]) / 3) >= 128;
-                    byte v = cold ? (byte)255 : (byte)0;
-                    px[p] = v; px[p + 1] = v; px[p + 2] = v; px[p + 3] = cold ? (byte)255 : (byte)0;
+                    bool keep = (hasAlpha ? px[p + 3] : (px[p] + px[p + 1] + px[p + 2]) / 3) >= 128;
+                    byte v = keep ? (byte)255 : (byte)0;
+                    px[p] = v; px[p + 1] = v; px[p + 2] = v; px[p + 3] = keep ? (byte)255 : (byte)0;
                 }
         }
 

@@ -242,9 +242,9 @@ public sealed class MaterialFileProvisioner
                     outcome.Diagnostic = "fetch attempt limit reached for this ticket";
                     return outcome;
                 }
-                var (path, err, conv) = await DownloadOneAsync(dir, FileStem(r, f), f, cts.Token)
+                var (path, err, diagnostic) = await DownloadOneAsync(dir, FileStem(r, f), f, cts.Token)
                     .ConfigureAwait(false);
-                if (err != null) { outcome.ErrorCode = err; outcome.Diagnostic = conv; return outcome; }
+                if (err != null) { outcome.ErrorCode = err; outcome.Diagnostic = diagnostic; return outcome; }
                 hit = path;
                 budgetLeft -= f.Bytes;
                 outcome.DownloadedBytes += f.Bytes;

@@ -100,9 +100,9 @@ namespace RhinoAIRender.Agent.Staged
                 var after = UndoGuard.Snapshot(doc);
                 // A count change between snapshots is treated as making the check blind, not as a
                 // detected change.
-                bool countChange = UndoGuard.InvalidDimensions(before, after) != null;
-                bool corrupt     = UndoGuard.ShouldUndo(before, after);
-                return WriteModeDecision.DirectCheck(blind: countChange, changed: corrupt);
+                bool blind = UndoGuard.InvalidDimensions(before, after) != null;
+                bool changed = UndoGuard.ShouldUndo(before, after);
+                return WriteModeDecision.DirectCheck(blind: blind, changed: changed);
             }
             catch
             {
