@@ -125,10 +125,9 @@ namespace RhinoAIRender.Agent
                         recordClosed = closed;
                         if (!completed)
                             rollback = UndoGuard.RollbackIfChanged(doc, baseline, undoSerial, closed);
-                        string deletePath = path;
                         // Deletion is delayed by 15 seconds, presumably because the script editor
                         // may still hold the file; failures are ignored.
-                        Task.Delay(15000).ContinueWith(_ => { try { File.Delete(deletePath); } catch { } });
+                        Task.Delay(15000).ContinueWith(_ => { try { File.Delete(path); } catch { } });
                     }
                 }),
                     rollback),

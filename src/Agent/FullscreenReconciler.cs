@@ -150,11 +150,11 @@ namespace RhinoAIRender.Agent
             out FullscreenTicket? pageExit)
         {
             postFollowUp = false;
-            var guard = state.ForceExit(pageFullscreen, pageStable, generation);
-            var step = guard == FullscreenStep.Exit;
+            var step = state.ForceExit(pageFullscreen, pageStable, generation);
+            var exitNow = step == FullscreenStep.Exit;
             // Only a stable page may consume the latched exit intent.
             pageExit = pageStable ? LatchExitIntent(state, pageFullscreen) : null;
-            if (!step) return false;
+            if (!exitNow) return false;
 
             try { exitWindow?.Invoke(); }
             catch { /* the page's set_full_screen(false) response is sufficient to leave */ }

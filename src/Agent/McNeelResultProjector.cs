@@ -68,10 +68,10 @@ namespace RhinoAIRender.Agent
                 sb.Append('}');
                 sb.Append(",\"errors\":[");
                 first = true;
-                JsonElement perrs;
-                if (root.TryGetProperty("PlaceErrors", out perrs) && perrs.ValueKind == JsonValueKind.Array)
+                JsonElement placeErrors;
+                if (root.TryGetProperty("PlaceErrors", out placeErrors) && placeErrors.ValueKind == JsonValueKind.Array)
                 {
-                    foreach (var e in perrs.EnumerateArray())
+                    foreach (var e in placeErrors.EnumerateArray())
                     {
                         if (!first) sb.Append(',');
                         sb.Append("{\"key\":\"").Append(Esc(Str(e, "Key"))).Append("\",\"error\":\"").Append(Esc(Trunc(Str(e, "Error"), 200))).Append("\"}");

@@ -99,11 +99,11 @@ namespace RhinoAIRender.Agent
             // No RhinoApp.WriteLine while a command capture runs (see _captureDepth): the line is dropped.
             try
             {
-                string g = "[DesignToolbox][perf] " + what;
+                string line = "[DesignToolbox][perf] " + what;
                 // The capture check comes after the string is built but before any engine call, so
                 // a dropped line never reaches RhinoApp.
                 if (Volatile.Read(ref _captureDepth) > 0) return;
-                RhinoApp.WriteLine(g);
+                RhinoApp.WriteLine(line);
             }
             catch { }
         }

@@ -58,7 +58,7 @@ namespace RhinoAIRender.Agent
                     RhinoApp.WriteLine("[DesignToolbox] refused to run the script tool: Rhino did not open an undo record, so the change could not be rolled back on failure. Check that undo is enabled in Rhino options. " + undoNote);
                     return UndoGuard.UndoUnavailable();
                 }
-                bool undoClosed = false;
+                bool completed = false;
                 // This snapshot is taken before the script runs; both completion and rollback
                 // compare against it.
                 UndoGuard.DocState before = UndoGuard.Snapshot(doc);
@@ -66,7 +66,7 @@ namespace RhinoAIRender.Agent
                 try
                 {
                     PythonScript py = PythonScript.Create();
-                    // This early return leaves undoClosed false, so the finally still closes the
+                    // This early return leaves completed false, so the finally still closes the
                     // record and runs the rollback check.
                     if (py == null) return ToolResult.Fail("Python engine unavailable", "python_unavailable");
 
@@ -101,7 +101,7 @@ namespace RhinoAIRender.Agent
                     ToolResult result = StagedWriteRunner.Complete(doc, staged, before, new ToolResult { ok = true, summary = summary, objectIds = ids });
                     // Only a successful completion skips the rollback in the finally; a failed
                     // Complete still rolls back.
-                    undoClosed = result.ok;
+                    completed = result.ok;
                     return result;
                 }
                 catch (Exception ex)
@@ -119,7 +119,7 @@ namespace RhinoAIRender.Agent
                     // rollback check uses its closed state.
                     bool closed = UndoGuard.EndUndoRecordChecked(doc, undoSerial);
                     recordClosed = closed;
-                    if (!undoClosed) rollback = UndoGuard.RollbackIfChanged(doc, before, undoSerial, closed);
+                    if (!completed) rollback = UndoGuard.RollbackIfChanged(doc, before, undoSerial, closed);
                 }
                 }, "/src/RhinoAIRender/Agent/ScriptToolExecutor.cs", "Execute"),
                     rollback),

@@ -82,7 +82,7 @@ namespace RhinoAIRender.Agent
             JToken successToken = res["success"];
             // Only an explicit boolean false counts as failure; a missing success key or a
             // non-boolean value is ignored.
-            bool triState = successToken != null && successToken.Type == JTokenType.Boolean
+            bool explicitFalse = successToken != null && successToken.Type == JTokenType.Boolean
                          && !successToken.Value<bool>();
             string error = res.Value<string>("error");
             bool hasError = !string.IsNullOrEmpty(error);
@@ -99,7 +99,7 @@ namespace RhinoAIRender.Agent
             bool batchFailed = failures.HasValue && successes.HasValue
                                && (failures.Value > 0 || successes.Value == 0);
 
-            if (triState || hasError || batchFailed || statusError)
+            if (explicitFalse || hasError || batchFailed || statusError)
             {
                 string msg;
                 // Message priority is: the top-level error, then the first per-item error or count

@@ -46,14 +46,14 @@ namespace RhinoAIRender.Agent
             string sts = Str(ticket, "securityToken");
             string bucket = Str(ticket, "bucket");
             string endpoint = Str(ticket, "endpoint");
-            string tmp = Str(ticket, "tmpObjectKey");
+            string objectKey = Str(ticket, "tmpObjectKey");
             string reservationId = Str(ticket, "reservationId");
             // sk, sts and reservationId are not checked; the PUT or commit fails later if they are
             // missing.
-            if (string.IsNullOrEmpty(ak) || string.IsNullOrEmpty(tmp) || string.IsNullOrEmpty(bucket)) throw new Exception("upload ticket missing fields");
+            if (string.IsNullOrEmpty(ak) || string.IsNullOrEmpty(objectKey) || string.IsNullOrEmpty(bucket)) throw new Exception("upload ticket missing fields");
 
             // Signing + PUT is CPU/network work; no Rhino API calls here.
-            OssPut(bucket, endpoint, tmp, bytes, contentType, ak, sk, sts);
+            OssPut(bucket, endpoint, objectKey, bytes, contentType, ak, sk, sts);
             // Timings are per step: each is subtracted from the running total so the log can show
             // where time went.
             long tPut = total.ElapsedMilliseconds - tTicket;
