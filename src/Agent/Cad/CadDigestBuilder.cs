@@ -110,16 +110,16 @@ namespace RhinoAIRender.Agent.Cad
             for (int bi = 0; bi < e.Blocks.Count; bi++) centers.Add(new double[] { e.Blocks[bi].X, e.Blocks[bi].Y });
 
             double lox, loy, hix, hiy;
-            int out_;
+            int outliers;
             // Texts and blocks add their insertion points as centers, so the robust box also
-            // covers drawings made only of annotation. out_ is the number of centers the box left
+            // covers drawings made only of annotation. outliers is the number of centers the box left
             // out.
-            bool ok = CadGeometry2d.RobustBBox(centers, 0.01, out lox, out loy, out hix, out hiy, out out_);
+            bool ok = CadGeometry2d.RobustBBox(centers, 0.01, out lox, out loy, out hix, out hiy, out outliers);
             d.BBox = new CadDigestBBox
             {
                 Min = ok ? new[] { R(lox), R(loy) } : new[] { 0.0, 0.0 },
                 Max = ok ? new[] { R(hix), R(hiy) } : new[] { 0.0, 0.0 },
-                Outliers = out_,
+                Outliers = outliers,
                 RawMin = (rawMinx <= rawMaxx) ? new[] { R(rawMinx), R(rawMiny) } : new[] { 0.0, 0.0 },
                 RawMax = (rawMinx <= rawMaxx) ? new[] { R(rawMaxx), R(rawMaxy) } : new[] { 0.0, 0.0 },
             };

@@ -456,7 +456,7 @@ namespace RhinoAIRender.Agent.Cad
             }
         }
 
-        private static bool Ok2(double v) => !double.IsNaN(v) && !double.IsInfinity(v);
+        private static bool Finite(double v) => !double.IsNaN(v) && !double.IsInfinity(v);
 
         /// <summary>
         /// Work item of the iterative definition harvest: nested definitions are
@@ -575,7 +575,7 @@ namespace RhinoAIRender.Agent.Cad
             // The translation column gives the insertion point.
             x.X = xf.M03; x.Y = xf.M13;
             double m00 = xf.M00, m10 = xf.M10, m01 = xf.M01, m11 = xf.M11;
-            if (Ok2(m00) && Ok2(m10))
+            if (Finite(m00) && Finite(m10))
             {
                 // Rotation in degrees [0, 360) from the first column; none for a zero column.
                 if (m00 != 0 || m10 != 0)
@@ -590,7 +590,7 @@ namespace RhinoAIRender.Agent.Cad
                     x.Rotation = deg;
                 }
             }
-            if (Ok2(m00) && Ok2(m10) && Ok2(m01) && Ok2(m11))
+            if (Finite(m00) && Finite(m10) && Finite(m01) && Finite(m11))
             {
                 double det = m00 * m11 - m10 * m01;
                 // A singular matrix leaves Mirrored at its default. A negative determinant means

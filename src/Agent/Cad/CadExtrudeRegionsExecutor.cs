@@ -69,16 +69,16 @@ namespace RhinoAIRender.Agent.Cad
             };
             // This is a fallback value, used only until the snapshot supplies the document's own
             // model tolerance for the planar-face build.
-            double CapModelTol = 0.001;
+            double modelTol = 0.001;
 
             // This is set inside the main-thread delegate, because the delegate can only return a
             // snapshot, so a busy refusal is passed out through this captured variable.
             ToolResult docRefusal = null;
-            CadRawSnapshot raw2;
+            CadRawSnapshot snapshot;
             CadEntities ent;
             try
             {
-                raw2 = RhinoMainThread.Invoke<CadRawSnapshot>(delegate
+                snapshot = RhinoMainThread.Invoke<CadRawSnapshot>(delegate
                 {
                     RhinoDoc doc; ToolResult busy;
                     if (!DocPin.TryEnter(docSerial, out doc, out busy)) { docRefusal = busy; return null; }
@@ -86,14 +86,14 @@ namespace RhinoAIRender.Agent.Cad
                 });
                 // A null snapshot means either that the pin failed or that the extractor returned
                 // nothing; the generic busy reply covers the second case.
-                if (raw2 == null)
+                if (snapshot == null)
                     return docRefusal ?? ToolResult.Fail("the document is not accepting changes right now; try again", "busy");
-                CapModelTol = raw2.ModelAbsoluteTolerance;
+                modelTol = snapshot.ModelAbsoluteTolerance;
                 // Hold the snapshot's copied geometry only until discretize
                 // finishes, then release it.
-                using (raw2)
+                using (snapshot)
                 {
-                    ent = CadEntityExtractor.Discretize(raw2, opt);
+                    ent = CadEntityExtractor.Discretize(snapshot, opt);
                 }
             }
             catch (TimeoutException) { throw; }
@@ -142,7 +142,7 @@ namespace RhinoAIRender.Agent.Cad
             int buildFailed = 0;
             foreach (var r in filtered.Kept)
             {
-                Brep solid = BuildSolid(r, req, CapModelTol);
+                Brep solid = BuildSolid(r, req, modelTol);
                 if (solid == null) { buildFailed++; continue; }
                 built.Add(Tuple.Create(r, solid));
             }
@@ -190,9 +190,9 @@ namespace RhinoAIRender.Agent.Cad
             ToolResult busyUnused;
             // An unpinned document is still looked up by serial so the redraw can run, but framing
             // happens only with a pin and a successful write.
-            bool sturdy = DocPin.TryEnter(docSerial, out doc, out busyUnused);
-            if (!sturdy) doc = RhinoDoc.FromRuntimeSerialNumber(docSerial);
-            bool frameable = sturdy && result != null && result.ok;
+            bool reachable = DocPin.TryEnter(docSerial, out doc, out busyUnused);
+            if (!reachable) doc = RhinoDoc.FromRuntimeSerialNumber(docSerial);
+            bool frameable = reachable && result != null && result.ok;
             CadFrameBox frame = frameable
                 ? CadViewFraming.Frame(CadViewFraming.Union(CadFrameBox.FromArray(entry.FrameBox), builtBox))
                 : CadFrameBox.Invalid;

@@ -154,7 +154,7 @@ public static class CadGapBridge
                     // The overlap is measured against the wider of the two gaps. For low [10,20]
                     // and high [12,20], w is 10 and overlap is 8, so the ratio 0.8 pairs them when
                     // MinIntervalOverlap is 0.8 or less. A zero-width gap never pairs.
-                    var isJun = w > 0 && overlap / w >= opt.MinIntervalOverlap;
+                    var overlapsEnough = w > 0 && overlap / w >= opt.MinIntervalOverlap;
                     // This is the larger end mismatch. For [10,20] against [12,21], maxOff =
                     // max(2,1) = 2, and it must not exceed maxEnd.
                     var maxOff = Math.Max(Math.Abs(a.S0 - b.S0), Math.Abs(a.S1 - b.S1));
@@ -163,7 +163,7 @@ public static class CadGapBridge
                     if (res.EndOffsetSamples.Count < CadGapBridgeResult.MaxSamples) res.EndOffsetSamples.Add(maxOff);
                     var withinEnds = maxOff <= maxEnd;
 
-                    if (isJun && withinEnds)
+                    if (overlapsEnough && withinEnds)
                     {
                         // Both gaps are marked paired before the gates run, so a refused pair is
                         // not counted again as unpaired.
@@ -194,7 +194,7 @@ public static class CadGapBridge
                             });
                         }
                     }
-                    else if (isJun)
+                    else if (overlapsEnough)
                     {
                         lowPaired[li] = highPaired[hi] = true;
                         res.MisalignedSkipped++;
@@ -535,10 +535,10 @@ public static class CadGapBridge
                 x0 = box.MinX; y0 = box.MinY; x1 = box.MaxX; y1 = box.MaxY;
             }
             // For a box this is the angle of its diagonal, not of a side.
-            var segX = Math.Atan2(y1 - y0, x1 - x0);
+            var segAngle = Math.Atan2(y1 - y0, x1 - x0);
             // The angle is folded into [0, π) so a stroke and its reverse compare as equal.
-            if (segX < 0) segX += Math.PI;
-            if (segX >= Math.PI) segX -= Math.PI;
+            if (segAngle < 0) segAngle += Math.PI;
+            if (segAngle >= Math.PI) segAngle -= Math.PI;
 
             var ranks = new List<double[]>();
             // The item is queried as a point segment, so only the center decides which hosts are
@@ -565,7 +565,7 @@ public static class CadGapBridge
                 var hostAngle = Math.Atan2(band.Dy, band.Dx);
                 if (hostAngle < 0) hostAngle += Math.PI;
                 if (hostAngle >= Math.PI) hostAngle -= Math.PI;
-                var angleDiff = CadBands.AngleDiff(segX, hostAngle);
+                var angleDiff = CadBands.AngleDiff(segAngle, hostAngle);
                 var capReach = half + Math.Max(opt.EvidenceCutMargin, 0.0);
                 var containment = 0;
                 // For a box, its min and max corners are the two endpoints tested for containment.

@@ -260,14 +260,14 @@ namespace RhinoAIRender.Agent.Cad
             var boxes = new List<double[]>(curves.Count);
             foreach (var c in curves)
             {
-                double a = c.X[0], b = c.X[0], e = c.Y[0], f = c.Y[0];
+                double x0 = c.X[0], x1 = c.X[0], y0 = c.Y[0], y1 = c.Y[0];
                 for (int i = 1; i < c.X.Length; i++)
                 {
-                    if (c.X[i] < a) a = c.X[i]; if (c.X[i] > b) b = c.X[i];
-                    if (c.Y[i] < e) e = c.Y[i]; if (c.Y[i] > f) f = c.Y[i];
+                    if (c.X[i] < x0) x0 = c.X[i]; if (c.X[i] > x1) x1 = c.X[i];
+                    if (c.Y[i] < y0) y0 = c.Y[i]; if (c.Y[i] > y1) y1 = c.Y[i];
                 }
-                boxes.Add(new[] { a, e, b, f });
-                spans.Add(Math.Max(b - a, f - e));
+                boxes.Add(new[] { x0, y0, x1, y1 });
+                spans.Add(Math.Max(x1 - x0, y1 - y0));
             }
             var sorted = new List<double>(spans);
             sorted.Sort();

@@ -111,12 +111,12 @@ namespace RhinoAIRender.Agent.Cad
                 // undo history.
                 headless = RhinoDoc.CreateHeadless(null);
                 var parseSw = Stopwatch.StartNew();
-                bool asDtm;
+                bool readOk;
                 try
                 {
                     // A false result is not treated as failure here; it only picks the error
                     // message once the object count is known.
-                    asDtm = FileDwg.Read(path, headless, ReadOptions());
+                    readOk = FileDwg.Read(path, headless, ReadOptions());
                 }
                 catch (Exception e)
                 {
@@ -133,7 +133,7 @@ namespace RhinoAIRender.Agent.Cad
                     if (o != null) objects++;
                 // An empty parse never writes a staged file, so nothing is left for deletion.
                 if (objects == 0)
-                    return asDtm
+                    return readOk
                         ? ToolResult.Fail("the drawing contained no importable geometry", "cad_nothing_imported")
                         : ToolResult.Fail("the drawing could not be imported", "cad_import_failed");
 
@@ -248,15 +248,15 @@ namespace RhinoAIRender.Agent.Cad
 
             // Frame the views and redraw; outside a completed import the
             // framing contributes nothing.
-            RhinoDoc sfiDoc;
-            ToolResult sfiFail;
+            RhinoDoc viewDoc;
+            ToolResult viewRefusal;
             // Re-pins the document after ImportCore; when that fails the framer still gets a
             // best-effort lookup but an Invalid box.
-            bool sfiDocValid = DocPin.TryEnter(docSerial, out sfiDoc, out sfiFail);
-            if (!sfiDocValid) sfiDoc = RhinoDoc.FromRuntimeSerialNumber(docSerial);
-            var sfiOutcome = CadViewFramer.FrameAllModelViewsAndRedraw(
-                sfiDoc, sfiDocValid && response != null && response.ok ? CadViewFraming.Frame(frameBox) : CadFrameBox.Invalid);
-            CadViewFramer.Report(response, sfiOutcome);
+            bool reachable = DocPin.TryEnter(docSerial, out viewDoc, out viewRefusal);
+            if (!reachable) viewDoc = RhinoDoc.FromRuntimeSerialNumber(docSerial);
+            var frameOutcome = CadViewFramer.FrameAllModelViewsAndRedraw(
+                viewDoc, reachable && response != null && response.ok ? CadViewFraming.Frame(frameBox) : CadFrameBox.Invalid);
+            CadViewFramer.Report(response, frameOutcome);
             return response;
         }
 

@@ -338,9 +338,9 @@ namespace RhinoAIRender.Agent.Cad {
 
         static void DoClassify(CadPlan plan, CadPlanOp op, CadBuildWorkspace ws, CadInterpreterOptions opt, CadStageReport stage, ref string code, ref string error) {
             CadArtifact src; if (!Input(ws, op, 0, CadArtifactKind.Openings, out src, ref code, ref error)) return;
-            CadArtifact bands = null;
-            // The second input must be a segments artifact, even though it is held as "bands".
-            if (op.In.Count > 1 && !Input(ws, op, 1, CadArtifactKind.Segments, out bands, ref code, ref error)) return;
+            CadArtifact lineEvidence = null;
+            // The second input must be a segments artifact.
+            if (op.In.Count > 1 && !Input(ws, op, 1, CadArtifactKind.Segments, out lineEvidence, ref code, ref error)) return;
             // Evidence is the optional third input, as in DoGapBridge.
             CadArtifact evi = null;
             if (op.In.Count > 2 && !Input(ws, op, 2, CadArtifactKind.Evidence, out evi, ref code, ref error)) return;
@@ -378,7 +378,7 @@ namespace RhinoAIRender.Agent.Cad {
                 }
                 co.Classes.Add(c);
             }
-            var cls = CadOpeningClassifier.Run(src.Openings, bands != null ? bands.Segments : null, co);
+            var cls = CadOpeningClassifier.Run(src.Openings, lineEvidence != null ? lineEvidence.Segments : null, co);
             if (cls.BudgetExceeded) { code = "cad_too_large"; error = "op \"" + op.Id + "\": classifying the openings ran out of budget (limit: " + cls.BudgetReason + "); use clip_bbox to work on one view at a time"; return; }
             ws.Put(new CadArtifact { Name = op.Out[0], Kind = CadArtifactKind.Openings, ProducedBy = op.Id, Openings = cls.Openings });
             stage.Metrics["openings"] = cls.Openings.Openings.Count;

@@ -409,11 +409,10 @@ namespace RhinoAIRender.Agent.Cad
                 if (Over(res, sw, opt, containChecks > opt.MaxContainmentChecks, "containment")) return false;
                 foreach (int i in cand)
                 {
-                    long b = containChecks + 1;
-                    containChecks = b;
+                    containChecks++;
                     // The budget is checked every 256 candidates, when the low eight bits of the
                     // counter are zero.
-                    if ((b & 0xFF) == 0 && Over(res, sw, opt, containChecks > opt.MaxContainmentChecks, "containment")) return false;
+                    if ((containChecks & 0xFF) == 0 && Over(res, sw, opt, containChecks > opt.MaxContainmentChecks, "containment")) return false;
                     CadRegion o = regions[i];
                     // An outline never becomes a hole of a region in its own component. The host's
                     // raw area must also be strictly larger than the hole's area.

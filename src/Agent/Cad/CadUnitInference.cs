@@ -30,9 +30,9 @@ public static class CadUnitInference
     {
         // Keyed by mm, so an unmatched ratio mode rounded to a common value overwrites that entry
         // instead of adding a second one.
-        var list = new Dictionary<double, CadUnitCandidate>();
+        var byMm = new Dictionary<double, CadUnitCandidate>();
         foreach (double mm in Common)
-            list[mm] = new CadUnitCandidate { mm = mm, conf = 0 };
+            byMm[mm] = new CadUnitCandidate { mm = mm, conf = 0 };
 
         // Step 1: dim-text/geometry ratio mode.
         var ratios = new List<double>();
@@ -69,8 +69,8 @@ public static class CadUnitInference
                 // A common unit matches when the mode lies within 5% of it; 26 matches 25.4 but 27
                 // does not.
                 if (System.Math.Abs(mode - mm) > mm * 0.05) continue;
-                list[mm].conf += 0.6 * modeFrac;
-                list[mm].why.Add("dim text / geometry ratio mode " + Fmt(mode) + line + " (" + Pct(modeFrac) + ")");
+                byMm[mm].conf += 0.6 * modeFrac;
+                byMm[mm].why.Add("dim text / geometry ratio mode " + Fmt(mode) + line + " (" + Pct(modeFrac) + ")");
             }
             // If no common unit matched, the ratio mode itself is suspicious but reported anyway as a candidate.
             bool matched = false;
@@ -82,7 +82,7 @@ public static class CadUnitInference
                 // unit with the same agreement.
                 var extra = new CadUnitCandidate { mm = System.Math.Round(mode, 6), conf = 0.45 * modeFrac };
                 extra.why.Add("dim text / geometry ratio mode " + Fmt(mode) + " matches no common unit; annotation scale factor may be in play");
-                list[extra.mm] = extra;
+                byMm[extra.mm] = extra;
             }
         }
 
@@ -90,7 +90,7 @@ public static class CadUnitInference
         double longSide = System.Math.Max(bboxWidth, bboxHeight);
         if (longSide > 0)
         {
-            foreach (var kv in list)
+            foreach (var kv in byMm)
             {
                 // The long side converted to metres; a 30000-unit side in mm gives 30 m, which
                 // falls in the 8 to 120 m band and earns 0.3.
@@ -104,7 +104,7 @@ public static class CadUnitInference
         // Step 3: arc radii bonus (quarter-circle door swings, ~600-1200mm).
         if (arcRadii != null && arcRadii.Count >= 3)
         {
-            foreach (var kv in list)
+            foreach (var kv in byMm)
             {
                 int inRange = 0;
                 foreach (double r in arcRadii)
@@ -121,7 +121,7 @@ public static class CadUnitInference
             }
         }
 
-        var ranked = new List<CadUnitCandidate>(list.Values);
+        var ranked = new List<CadUnitCandidate>(byMm.Values);
         ranked.Sort((a, b) =>
         {
             int c = b.conf.CompareTo(a.conf);

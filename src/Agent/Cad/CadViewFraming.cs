@@ -53,10 +53,10 @@ namespace RhinoAIRender.Agent.Cad
             foreach (double[] b in clean)
                 centers.Add(new double[] { (b[0] + b[3]) / 2d, (b[1] + b[4]) / 2d });
             double minX, minY, maxX, maxY;
-            int used;
+            int dropped;
             if (!CadGeometry2d.RobustBBox(centers, OutlierQuantile,
-                    out minX, out minY, out maxX, out maxY, out used)) return full;
-            if (used == 0) return full;
+                    out minX, out minY, out maxX, out maxY, out dropped)) return full;
+            if (dropped == 0) return full;
             var kept = new List<double[]>(clean.Count);
             for (int i = 0; i < clean.Count; i++)
             {

@@ -102,8 +102,8 @@ namespace RhinoAIRender.Agent.Cad
 
         private static List<CadWallCut> Cuts(CadBand band, List<CadOpening> mine, CadWallOptions opt, CadWallResult res)
         {
-            var out_ = new List<CadWallCut>();
-            if (mine == null) return out_;
+            var cuts = new List<CadWallCut>();
+            if (mine == null) return cuts;
             foreach (CadOpening o in mine)
             {
                 // Opening ends may come in either order; they are normalized, then clamped to the
@@ -129,9 +129,9 @@ namespace RhinoAIRender.Agent.Cad
                 if (clipped) res.OpeningsClipped++;
                 Note(res.HeightSources, h.Source);
                 res.OpeningsApplied++;
-                out_.Add(new CadWallCut { Id = o.Id, S0 = s0, S1 = s1, Sill = sill, Head = head });
+                cuts.Add(new CadWallCut { Id = o.Id, S0 = s0, S1 = s1, Sill = sill, Head = head });
             }
-            return out_;
+            return cuts;
         }
 
         // Split the band's length range at every cut edge point, inside the band. Cuts

@@ -76,8 +76,8 @@ public sealed class SegmentGrid
     private int LevelFor(double len)
     {
         int level = 0;
-        for (double shortSide = len / (_h / 2.0) + 1.0;
-             shortSide > MaxCellsPerSegment && level < 60; shortSide /= 2, level++) { }
+        for (double samples = len / (_h / 2.0) + 1.0;
+             samples > MaxCellsPerSegment && level < 60; samples /= 2, level++) { }
         return level;
     }
 
