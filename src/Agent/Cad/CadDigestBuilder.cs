@@ -1321,7 +1321,7 @@ namespace RhinoAIRender.Agent.Cad
                 if (pb != null) pb.Spend(scan);
                 PairRatio = scan.Ratio;
 
-                CadDigestLayer dl = new CadDigestLayer
+                return new CadDigestLayer
                 {
                     Name = Name,
                     Objects = Objects,
@@ -1339,7 +1339,6 @@ namespace RhinoAIRender.Agent.Cad
                     Sampled = Sampled ? (bool?)true : null,
                     Visible = Visible ? null : (bool?)false,
                 };
-                return dl;
             }
         }
 

@@ -318,7 +318,7 @@ namespace RhinoAIRender.Agent.Cad
                 if (bbox.IsValid)
                     data["bbox"] = new JArray(Math.Round(bbox.Min.X, 1), Math.Round(bbox.Min.Y, 1), Math.Round(bbox.Min.Z, 1), Math.Round(bbox.Max.X, 1), Math.Round(bbox.Max.Y, 1), Math.Round(bbox.Max.Z, 1));
 
-                var reply = new ToolResult
+                return new ToolResult
                 {
                     ok = true,
                     objectIds = ids,
@@ -328,7 +328,6 @@ namespace RhinoAIRender.Agent.Cad
                         " open endpoint(s) in the line work). Footprint " + Math.Round(totalArea * scale * scale, 1) +
                         " m2, height " + Math.Round(req.Height * scale, 2) + " m. Capture a viewport and compare against these numbers before reporting success.",
                 };
-                return reply;
             }
             catch (Exception ex)
             {

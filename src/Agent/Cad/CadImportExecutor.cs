@@ -378,14 +378,13 @@ namespace RhinoAIRender.Agent.Cad
                     ["read_ms"] = parseMs + writeMs + mainThreadMs
                 };
                 countsData["doc_units"] = doc.ModelUnitSystem.ToString();
-                var response = countsData;
                 // Present only when the headless count differs from what landed in the document.
                 if (parsedObjects != newIds.Count)
-                    response["parsed_objects"] = parsedObjects;
+                    countsData["parsed_objects"] = parsedObjects;
                 // For example, a min of (0.04, 12.36) and a max of (842.96, 595.0) are reported as
                 // [0.0, 12.4, 843.0, 595.0].
                 if (bx0 <= bx1) // rounded to one decimal — coordinates stay in drawing units
-                    response["bbox"] = new JArray(Math.Round(bx0, 1), Math.Round(by0, 1), Math.Round(bx1, 1), Math.Round(by1, 1));
+                    countsData["bbox"] = new JArray(Math.Round(bx0, 1), Math.Round(by0, 1), Math.Round(bx1, 1), Math.Round(by1, 1));
                 return new ToolResult
                 {
                     ok = true,
@@ -393,7 +392,7 @@ namespace RhinoAIRender.Agent.Cad
                         + parseMs + "ms parsing off the UI thread, " + mainThreadMs + "ms in the document)"
                         + ". import_id=" + entry.ImportId + ". Call rhino_cad_digest with this import_id before doing anything else"
                         + "; coordinates are in drawing units and were NOT rescaled.",
-                    data = response
+                    data = countsData
                 };
             }
             catch (Exception e)
